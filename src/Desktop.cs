@@ -222,7 +222,7 @@ namespace Telvador {
                 else {
                     AxRdp = new AxRdpControl7("127.0.0.1", _gatewayProxy.ClientPort, Username, Password, _enableUSB, _enableClipboard, _enableAudio);
                 }
-                LogWriter.WriteLog(Log.Level.Info, "启用网关" + _rdGateway.Host + ":" + _rdGateway.Port);
+                LogWriter.WriteLog(Log.Level.INFO, "启用网关" + _rdGateway.Host + ":" + _rdGateway.Port);
             }
             else {
                 if (ConfigUtil.IsXP) {
@@ -259,7 +259,7 @@ namespace Telvador {
             else {
                 _gatewayProxy = new GatewayProxy(_rdGateway.Host, _rdGateway.Port, Ip, VmPort);
                 _gatewayProxy.Start();
-                LogWriter.WriteLog(Log.Level.Info, "启用网关" + _rdGateway.Host + ":" + _rdGateway.Port);
+                LogWriter.WriteLog(Log.Level.INFO, "启用网关" + _rdGateway.Host + ":" + _rdGateway.Port);
                 Console.WriteLine("gatewayProxyPort " + _gatewayProxy.ClientPort);
                 mstscRdp = new MstscRdp("127.0.0.1", _gatewayProxy.ClientPort, Username, Password, _enableAudio, _enableUSB, _enableClipboard);
             }
@@ -394,7 +394,7 @@ namespace Telvador {
         private void onConnectTimeout(object sender) {
             Timer.Dispose();
             Application.Current.Dispatcher.Invoke(() => {
-                LogWriter.WriteLog(Log.Level.Error, Ip + "连接超时");
+                LogWriter.WriteLog(Log.Level.ERROR, Ip + "连接超时");
                 AxRdp.Dispose();
                 onDisconnected(this, new DisconnectedEventArgs(Ip, "连接超时"));
             });
@@ -468,7 +468,7 @@ namespace Telvador {
             if (Application.Current != null) {
                 Application.Current.Dispatcher.Invoke(() => {
                     Directory.SetCurrentDirectory(_currentDirectory);
-                    LogWriter.WriteLog(Log.Level.Debug, Ip + "退出Spice");
+                    LogWriter.WriteLog(Log.Level.DEBUG, Ip + "退出Spice");
                     Utils.Maximize();
                 });
             }
@@ -477,7 +477,7 @@ namespace Telvador {
         private void onMstscConnected() {
             IsMstscConnected = true;
             Application.Current.Dispatcher.Invoke(() => {
-                LogWriter.WriteLog(Log.Level.Info, Ip + "连接mstsc成功");
+                LogWriter.WriteLog(Log.Level.INFO, Ip + "连接mstsc成功");
                 Utils.Minimize();
                 onConnected(this, new ConnectedEventArgs(Ip));
             });
@@ -486,7 +486,7 @@ namespace Telvador {
         private void onMstscDisconnected() {
             IsMstscConnected = false;
             Application.Current.Dispatcher.Invoke(() => {
-                LogWriter.WriteLog(Log.Level.Info, Ip + "连接mstsc失败");
+                LogWriter.WriteLog(Log.Level.INFO, Ip + "连接mstsc失败");
                 Utils.Maximize();
                 if (_rdGateway != null) {
                     _gatewayProxy.Close();
@@ -504,7 +504,7 @@ namespace Telvador {
             }
             IsMstscConnected = false;
             Application.Current.Dispatcher.Invoke(() => {
-                LogWriter.WriteLog(Log.Level.Info, Ip + "退出mstsc");
+                LogWriter.WriteLog(Log.Level.INFO, Ip + "退出mstsc");
                 if (_rdGateway != null) {
                     _gatewayProxy.Close();
                 }
@@ -686,7 +686,7 @@ namespace Telvador {
                     list.Add(desktop);
                 }
             }
-            LogWriter.WriteLog(Log.Level.Debug, "获取桌面：" + string.Join(",", logList.ToArray()));
+            LogWriter.WriteLog(Log.Level.DEBUG, "获取桌面：" + string.Join(",", logList.ToArray()));
             return list;
         }
 

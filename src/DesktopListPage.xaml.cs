@@ -629,7 +629,7 @@ namespace Telvador
                     case "ERROR":
                         state_result += "错误";
                         break;
-                    case "SUSPENED":
+                    case "SUSPENDED":
                         state_result += "挂起";
                         break;
                     case "SHUTOFF":
@@ -885,7 +885,7 @@ namespace Telvador
             _refreshTimer.Start();
             refreshButton.IsEnabled = true;
             desktop.Loading = false;
-            if (desktop.GetConnectProtocol() == ConnectProtocol.RDP)
+            if (desktop.GetConnectProtocol() == Protocol.RDP)
             {
                 if (Application.Current.MainWindow.WindowState == WindowState.Minimized)
                 {

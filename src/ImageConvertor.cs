@@ -34,7 +34,7 @@ namespace Telvador
 
             try {
                 ImageBrush imageBrush = new ImageBrush();
-                Image image = new Image();
+                System.Windows.Controls.Image image = new System.Windows.Controls.Image();
                 // The Image control only carries the source. The BitmapImage is what the brush
                 // uses.
                 image.Source = new BitmapImage(new Uri(imagePath, UriKind.RelativeOrAbsolute));

@@ -130,7 +130,7 @@ namespace Telvador
 
         private void Page_Loaded(object sender, RoutedEventArgs e)
         {
-            LogWriter.WriteLog(Level.Info, TAG);
+            LogWriter.WriteLog(Level.INFO, TAG);
 
             Utils.SetQuitAndMinimizeButtonVisibility(quitButton, minimizeButton);
             Utils.SetShutdownButtonVisibility(shutdownButton);
@@ -284,7 +284,7 @@ namespace Telvador
 
             Action failureComdition = () =>
             {
-                LogWriter.WriteLog(Level.Info, "获取镜像数失败" + HttpWorker.GetWorker().User.Username);
+                LogWriter.WriteLog(Level.INFO, "获取镜像数失败" + HttpWorker.GetWorker().User.Username);
                 return;
             };
             HttpWorker.GetWorker().CheckImageNumber(result => this.Dispatcher.Invoke(new Action(() =>
@@ -408,7 +408,7 @@ namespace Telvador
                 }
             }
 
-            LogWriter.WriteLog(Level.Info, "点击连接桌面" + desktop.Ip);
+            LogWriter.WriteLog(Level.INFO, "点击连接桌面" + desktop.Ip);
             desktop.Loading = true;
             // Old handlers are cleared before new ones are attached. Otherwise repeated connects
             // would fire connected or disconnected more than once.
@@ -434,9 +434,10 @@ namespace Telvador
 
             desktop.Loading = false;
 
-            // Only a SPICE connection moves to the remote desktop page. Handlers are detached only
-            // there, so RDP sessions keep reporting disconnects to this page.
-            if (desktop.GetConnectProtocol() == MstscRdp.ConnectProtocol.Spice)
+            // Only an embedded RDP connection moves to the remote desktop page, which hosts its
+            // control. Handlers are detached only there, so SPICE and mstsc sessions keep
+            // reporting disconnects to this page.
+            if (desktop.GetConnectProtocol() == Protocol.RDP)
             {
                 // The window is restored from minimized so that the remote desktop page is
                 // visible.
@@ -453,7 +454,7 @@ namespace Telvador
             }
 
 
-            LogWriter.WriteLog(Level.Info, "镜像实例连接成功" + e.IP + " " + desktop.GetConnectProtocol().ToString());
+            LogWriter.WriteLog(Level.INFO, "镜像实例连接成功" + e.IP + " " + desktop.GetConnectProtocol().ToString());
 
 
         }
@@ -473,7 +474,7 @@ namespace Telvador
             }
             ).Start();
 
-            LogWriter.WriteLog(Level.Error, "镜像实例断开连接，" + e.DisconnectReason);
+            LogWriter.WriteLog(Level.ERROR, "镜像实例断开连接，" + e.DisconnectReason);
 
             this.showWarningText("镜像实例断开连接,请重启镜像实例后再试");
 
@@ -533,11 +534,11 @@ namespace Telvador
                                 this.showInfoText("正在删除镜像实例");
                                 //更新镜像实例列表
                                 this.getImageInstances();
-                                LogWriter.WriteLog(Level.Info, "删除镜像实例数目：" + count);
+                                LogWriter.WriteLog(Level.INFO, "删除镜像实例数目：" + count);
                             }
                             if (count == 0)
                             {
-                                LogWriter.WriteLog(Level.Info, "无需删除镜像实例");
+                                LogWriter.WriteLog(Level.INFO, "无需删除镜像实例");
                                 return;
                             }
                         }
@@ -545,7 +546,7 @@ namespace Telvador
                     else
                     {
                         this.showWarningText("删除镜像实例失败");
-                        LogWriter.WriteLog(Level.Error, "删除镜像实例失败");
+                        LogWriter.WriteLog(Level.ERROR, "删除镜像实例失败");
                     }
                 })),
                 () =>
@@ -562,7 +563,7 @@ namespace Telvador
         {
             Action failureAction = () =>
             {
-                LogWriter.WriteLog(Level.Info, "生成镜像失败" + this.NewImageName);
+                LogWriter.WriteLog(Level.INFO, "生成镜像失败" + this.NewImageName);
                 this.showWarningText("生成镜像" + this.NewImageName + "失败");
 
                 this.resetImageListTimer();
@@ -590,7 +591,7 @@ namespace Telvador
                             newImageExist = true;
                             if (image.Status == "active")
                             {
-                                LogWriter.WriteLog(Level.Info, "生成镜像成功" + image.Name);
+                                LogWriter.WriteLog(Level.INFO, "生成镜像成功" + image.Name);
                                 showInfoText("生成镜像" + " " + image.Name + "成功");
 
                                 // After a successful snapshot, reloading the instance list drops
@@ -640,11 +641,11 @@ namespace Telvador
         private void resumeButton_Click(object sender, RoutedEventArgs e)
         {
             Desktop desktop = (sender as Button).DataContext as Desktop;
-            LogWriter.WriteLog(Level.Info, "点击启动按钮" + desktop.Ip);
+            LogWriter.WriteLog(Level.INFO, "点击启动按钮" + desktop.Ip);
 
             Action failureActoin = () =>
             {
-                LogWriter.WriteLog(Level.Error, "启动失败" + desktop.Ip);
+                LogWriter.WriteLog(Level.ERROR, "启动失败" + desktop.Ip);
 
                 desktop.Loading = false;
 
@@ -676,13 +677,13 @@ namespace Telvador
                     if (desktop_status == "active")
                     {
                         showInfoText("启动实例" + desktop.Name + "成功");
-                        LogWriter.WriteLog(Level.Error, "启动失败" + desktop.Ip + ",桌面状态已是active");
+                        LogWriter.WriteLog(Level.ERROR, "启动失败" + desktop.Ip + ",桌面状态已是active");
                         desktop.Status = desktop_status;
                     }
                     else
                     {
                         showWarningText("启动实例" + desktop.Name + "失败, 请稍后重试");
-                        LogWriter.WriteLog(Level.Error, "启动失败" + desktop.Ip);
+                        LogWriter.WriteLog(Level.ERROR, "启动失败" + desktop.Ip);
                     }
                 }
                 else
@@ -700,7 +701,7 @@ namespace Telvador
 
             Action failureAction = () =>
             {
-                LogWriter.WriteLog(Level.Info, "启动实例失败" + currentDesktop.Ip);
+                LogWriter.WriteLog(Level.INFO, "启动实例失败" + currentDesktop.Ip);
                 currentDesktop.TimerCount = 0;
                 currentDesktop.Loading = false;
                 currentDesktop.Timer.Dispose();
@@ -722,7 +723,7 @@ namespace Telvador
                         // success twice for the same instance.
                         if (desktop.Id == currentDesktop.Id && currentDesktop.Loading && desktop.Status == "active")
                         {
-                            LogWriter.WriteLog(Level.Info, "启动实例成功" + currentDesktop.Ip);
+                            LogWriter.WriteLog(Level.INFO, "启动实例成功" + currentDesktop.Ip);
 
                             showInfoText("启动实例" + " " + currentDesktop.Name + "成功，请手动连接实例！");
 
@@ -810,7 +811,7 @@ namespace Telvador
 
             Action failureAction = () =>
             {
-                LogWriter.WriteLog(Level.Error, "镜像实例删除失败" + currentDesktop.Name);
+                LogWriter.WriteLog(Level.ERROR, "镜像实例删除失败" + currentDesktop.Name);
                 showWarningText("删除镜像实例" + currentDesktop.Name + "失败");
                 currentDesktop.Timer.Dispose();
 
@@ -891,7 +892,7 @@ namespace Telvador
                     var desktop_state = (string)param.Data["desktop_state"];
                     var info = (string)param.Data["info"];
                     var ret = classify_diagnose_result(origin_desktop_state, desktop_state, info);
-                    LogWriter.WriteLog(Level.Info, "诊断结果：" + ret["diagnose_result"] + "，诊断建议：" + ret["diagnose_suggestion"]);
+                    LogWriter.WriteLog(Level.INFO, "诊断结果：" + ret["diagnose_result"] + "，诊断建议：" + ret["diagnose_suggestion"]);
 
                     this.getImageInstances();
                     DiagnoseTipsBox.messageLabel1.Text = ret["diagnose_result"];
@@ -921,7 +922,7 @@ namespace Telvador
                     var desktop_state = (string)param.Data["desktop_state"];
                     var info = (string)param.Data["info"];
                     var ret = classify_diagnose_result(origin_desktop_state, desktop_state, info);
-                    LogWriter.WriteLog(Level.Info, "诊断结果：" + ret["diagnose_result"] + "，诊断建议：" + ret["diagnose_suggestion"]);
+                    LogWriter.WriteLog(Level.INFO, "诊断结果：" + ret["diagnose_result"] + "，诊断建议：" + ret["diagnose_suggestion"]);
 
                     this.getImageInstances();
                     DiagnoseTipsBox.messageLabel1.Text = ret["diagnose_result"];
@@ -934,7 +935,7 @@ namespace Telvador
                         return;
                     }
 
-                    LogWriter.WriteLog(Level.Error, "诊断失败 " + desktop.Ip);
+                    LogWriter.WriteLog(Level.ERROR, "诊断失败 " + desktop.Ip);
                 }
             })), failureAction);
         }
@@ -1131,7 +1132,7 @@ namespace Telvador
         private void diagnoseButton_Click(object sender, RoutedEventArgs e)
         {
             Desktop desktop = (sender as Button).DataContext as Desktop;
-            LogWriter.WriteLog(Level.Info, "点击疑难诊断按钮 " + desktop.Ip);
+            LogWriter.WriteLog(Level.INFO, "点击疑难诊断按钮 " + desktop.Ip);
 
             this.diagnoseDesktop(desktop);
         }

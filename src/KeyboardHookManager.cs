@@ -73,7 +73,7 @@ namespace Telvador {
             IntPtr hMod = GetModuleHandle(IntPtr.Zero);
             hHook = SetWindowsHookEx(WH_KEYBOARD_LL, hookProc, hMod, 0);
             if (hHook == IntPtr.Zero) {
-                LogWriter.WriteLog(Log.Level.Error, "设置键盘钩子失败：" + Marshal.GetLastWin32Error());
+                LogWriter.WriteLog(Log.Level.ERROR, "设置键盘钩子失败：" + Marshal.GetLastWin32Error());
             }
         }
 
@@ -85,7 +85,7 @@ namespace Telvador {
             IntPtr hMod = GetModuleHandle(IntPtr.Zero);
             hHook = SetWindowsHookEx(WH_KEYBOARD_LL, hookProc, hMod, 0);
             if (hHook == IntPtr.Zero) {
-                LogWriter.WriteLog(Log.Level.Error, "设置键盘钩子失败：" + Marshal.GetLastWin32Error());
+                LogWriter.WriteLog(Log.Level.ERROR, "设置键盘钩子失败：" + Marshal.GetLastWin32Error());
             }
         }
 

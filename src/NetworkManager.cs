@@ -267,7 +267,7 @@ namespace Telvador
             // Only the latest failed record is kept, never a backlog.
             HttpWorker.GetWorker().PostLog(dict, delegate (IAsyncResult result)
             {
-                ResponseParam param = HttpWorker.GetResponseParam(result);
+                HttpResponseParam param = HttpWorker.GetResponseParam(result);
                 if (param.Status.Contains("success")) {
                     // 服务端返回 success，那么就删除上传失败记录
                     File.Delete(filePath);

@@ -278,7 +278,7 @@ namespace Telvador
             }
             catch (Exception ex)
             {
-                LogWriter.WriteLog(Level.ERR, "加载shortcut.ini出错：" + ex.ToString());
+                LogWriter.WriteLog(Level.ERROR, "加载shortcut.ini出错：" + ex.ToString());
                 tipsPopup.IsOpen = true;
             }
 
@@ -428,7 +428,7 @@ namespace Telvador
             }
 
             Action failureActoin = delegate () {
-                LogWriter.WriteLog(Level.ERR, "获取重连桌面状态失败");
+                LogWriter.WriteLog(Level.ERROR, "获取重连桌面状态失败");
             };
 
             // The desktop status decides what happens next. A status containing "success" offers a
@@ -439,7 +439,7 @@ namespace Telvador
                     HttpResponseParam param = HttpWorker.GetResponseParam(result);
                     if (param.Status.Contains("success"))
                     {
-                        LogWriter.WriteLog(Level.ERR, e.DisconnectReason + ",第" + _reconnectCount + "次重连开始倒数");
+                        LogWriter.WriteLog(Level.ERROR, e.DisconnectReason + ",第" + _reconnectCount + "次重连开始倒数");
 
                         // ShowDialog blocks inside Dispatcher.Invoke until the countdown box
                         // closes. _reconnectBox is kept so that connected can close it if the
@@ -750,7 +750,7 @@ namespace Telvador
         private void OnReadStandardError(object sender, DataReceivedEventArgs e)
         {
             Button button = (Button)sender;
-            LogWriter.WriteLog(Level.ERR, "关闭外部程序异常：" + e.ToString());
+            LogWriter.WriteLog(Level.ERROR, "关闭外部程序异常：" + e.ToString());
             button.TabIndex = 0;
             INIConfManager.GetManager().WriteConfigItem(button.ToolTip.ToString(), "pid", Convert.ToString(0));
             tipsPopup.IsOpen = true;
@@ -808,7 +808,7 @@ namespace Telvador
             }
             catch (Exception ex)
             {
-                LogWriter.WriteLog(Level.ERR, "程序异常：" + ex.ToString());
+                LogWriter.WriteLog(Level.ERROR, "程序异常：" + ex.ToString());
                 tipsPopup.IsOpen = true;
                 closeTips(5000);
                 return 0;
@@ -823,7 +823,7 @@ namespace Telvador
             }
             catch (Exception ex)
             {
-                LogWriter.WriteLog(Level.ERR, "等待程序启动异常：" + ex.ToString());
+                LogWriter.WriteLog(Level.ERROR, "等待程序启动异常：" + ex.ToString());
                 return 0;
             }
         }

@@ -1,6 +1,5 @@
 using System;
 using WindowsInput;
-using WindowsInput.Native;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;

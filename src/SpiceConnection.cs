@@ -198,7 +198,7 @@ namespace Telvador
         /// <summary>
         /// 按照Windows命令行解析规则为单个参数加引号，保证其作为一个整体传递
         /// </summary>
-        private static string QuoteArgument(string arg)
+        internal static string QuoteArgument(string arg)
         {
             // Arguments that are non-empty and free of whitespace and quotes are passed through as
             // they are. An empty argument becomes "" so it still counts as one argument.

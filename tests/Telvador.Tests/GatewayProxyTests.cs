@@ -1,0 +1,74 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using Xunit;
+
+namespace Telvador.Tests
+{
+    public class GatewayProxyTests
+    {
+        private static void send(NetworkStream stream, string text)
+        {
+            byte[] data = Encoding.ASCII.GetBytes(text);
+            stream.Write(data, 0, data.Length);
+        }
+
+        [Fact]
+        public void ProxyAsksTheGatewayForTheDesktopThenForwardsBothWays()
+        {
+            TcpListener gateway = new TcpListener(IPAddress.Loopback, 0);
+            gateway.Start();
+            GatewayProxy proxy = new GatewayProxy("127.0.0.1", ((IPEndPoint)gateway.LocalEndpoint).Port, "10.0.0.6", 3389);
+            proxy.Start();
+            try
+            {
+                using (TcpClient rdp = new TcpClient("127.0.0.1", proxy.ClientPort))
+                using (TcpClient toGateway = gateway.AcceptTcpClient())
+                {
+                    NetworkStream gatewayStream = toGateway.GetStream();
+                    gatewayStream.ReadTimeout = 10000;
+                    Assert.Equal("10.0.0.6:3389", Loopback.Read(gatewayStream, "10.0.0.6:3389".Length));
+                    send(gatewayStream, "ok");
+
+                    NetworkStream rdpStream = rdp.GetStream();
+                    rdpStream.ReadTimeout = 10000;
+                    send(rdpStream, "client hello");
+                    Assert.Equal("client hello", Loopback.Read(gatewayStream, 12));
+                    send(gatewayStream, "server hello");
+                    Assert.Equal("server hello", Loopback.Read(rdpStream, 12));
+                }
+            }
+            finally
+            {
+                proxy.Close();
+                gateway.Stop();
+            }
+        }
+
+        [Fact]
+        public void GatewayConnectionIsClosedWhenTheGatewayRefuses()
+        {
+            TcpListener gateway = new TcpListener(IPAddress.Loopback, 0);
+            gateway.Start();
+            GatewayProxy proxy = new GatewayProxy("127.0.0.1", ((IPEndPoint)gateway.LocalEndpoint).Port, "10.0.0.6", 3389);
+            proxy.Start();
+            try
+            {
+                using (TcpClient rdp = new TcpClient("127.0.0.1", proxy.ClientPort))
+                using (TcpClient toGateway = gateway.AcceptTcpClient())
+                {
+                    NetworkStream gatewayStream = toGateway.GetStream();
+                    gatewayStream.ReadTimeout = 10000;
+                    Loopback.Read(gatewayStream, "10.0.0.6:3389".Length);
+                    send(gatewayStream, "no route");
+                    Assert.Equal(0, gatewayStream.Read(new byte[16], 0, 16));
+                }
+            }
+            finally
+            {
+                proxy.Close();
+                gateway.Stop();
+            }
+        }
+    }
+}
