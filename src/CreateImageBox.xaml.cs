@@ -127,16 +127,8 @@ namespace Telvador
                     continue;
                 }
 
-                int ram;
-                int disk;
-                if (!int.TryParse(match.Groups[1].Value, out ram) || !int.TryParse(match.Groups[2].Value, out disk))
-                {
-                    LogWriter.WriteLog(Level.WARN, "无法解析规格 " + flavor.Value);
-                    continue;
-                }
-
                 // 镜像要求的最小内存单位为MB，最小磁盘单位为GB
-                if (ram >= image.MinRam && disk >= image.MinDisk)
+                if (int.Parse(match.Groups[1].Value) >= image.MinRam && int.Parse(match.Groups[2].Value) >= image.MinDisk)
                 {
                     flavorDict.Add(flavor.Key, flavor.Value);
                 }

@@ -212,9 +212,9 @@ namespace Telvador
 
             try {
                 // Constructing a UdpClient with a host connects the socket without sending a
-                // datagram. The OS picks the local address it would route through, and that
-                // address is matched against the adapters below.
-                UdpClient socket = new UdpClient("100.100.100.100", 10000);
+                // datagram. The OS picks the local address it would route through to the
+                // management server, and that address is matched against the adapters below.
+                UdpClient socket = new UdpClient(getHostFromAddress(ConfigUtil.Server), 10000);
                 IPAddress localIp = ((IPEndPoint)socket.Client.LocalEndPoint).Address;
 
 

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -40,7 +41,7 @@ namespace Telvador.Tests
         }
 
         [Fact]
-        public void ReceiverConnectsWithTheMacAndSendsHeartbeatAndLogout()
+        public void ReceiverCarriesHeartbeatLogoutAndTheServersShutdown()
         {
             TcpListener placePort = new TcpListener(IPAddress.Loopback, 0);
             placePort.Start();
@@ -69,6 +70,37 @@ namespace Telvador.Tests
 
                     receiver.SendLogoutInfo();
                     Assert.Equal("{\"action\":\"logout\"}", Encoding.UTF8.GetString(server.ReadFrame(out opcode)));
+
+                    // The server's shutdown command runs shutdown.exe; here a script of that name
+                    // records its arguments (never on Windows, where it would power off).
+                    if (Environment.OSVersion.Platform == PlatformID.Unix)
+                    {
+                        string bin = Path.Combine(Path.GetTempPath(), "telvador-shutdown");
+                        string recorded = Path.Combine(bin, "args");
+                        Directory.CreateDirectory(bin);
+                        File.Delete(recorded);
+                        File.WriteAllText(Path.Combine(bin, "shutdown.exe"), "#!/bin/sh\necho \"$@\" > " + recorded + "\n");
+                        Process.Start("chmod", "+x " + Path.Combine(bin, "shutdown.exe")).WaitForExit();
+                        Environment.SetEnvironmentVariable("PATH", bin + ":" + Environment.GetEnvironmentVariable("PATH"));
+
+                        server.SendFrame(1, Encoding.UTF8.GetBytes("{\"action\": \"shutdown\"}"));
+                        for (int i = 0; i < 50 && !File.Exists(recorded); i++)
+                        {
+                            Thread.Sleep(200);
+                        }
+                        Thread.Sleep(200);
+                        Assert.Equal("-f -s -t 0", File.ReadAllText(recorded).Trim());
+                    }
+
+                    // 1005 may not be sent in a close frame: the socket is dropped instead.
+                    receiver.CloseWebsocket(1005);
+                    Assert.True(server.Closed());
+                }
+
+                // The receiver connects again by itself.
+                using (WebSocketPeer server = new WebSocketPeer(placePort))
+                {
+                    Assert.Equal("/" + ConfigUtil.MAC, server.Path);
                 }
             }
             finally

@@ -168,6 +168,21 @@ namespace Telvador.Tests
             return _client.Client.Poll(milliseconds * 1000, SelectMode.SelectRead);
         }
 
+        /// <summary>
+        /// True when the client dropped the connection without a close frame.
+        /// </summary>
+        public bool Closed()
+        {
+            try
+            {
+                return _stream.Read(new byte[1], 0, 1) == 0;
+            }
+            catch (IOException e) when (!(e.InnerException is SocketException socket && socket.SocketErrorCode == SocketError.TimedOut))
+            {
+                return true;
+            }
+        }
+
         public void SendFrame(int opcode, byte[] payload)
         {
             MemoryStream frame = new MemoryStream();
