@@ -1,3 +1,4 @@
+using System;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -13,8 +14,11 @@ namespace Telvador.Tests
             stream.Write(data, 0, data.Length);
         }
 
-        [Fact]
-        public void ProxyAsksTheGatewayForTheDesktopThenForwardsBothWays()
+        /// <summary>
+        /// An RDP client on the proxy's port and the gateway's side of the connection the proxy
+        /// opens, after the gateway has read the requested desktop.
+        /// </summary>
+        private static void throughProxy(Action<NetworkStream, NetworkStream> run)
         {
             TcpListener gateway = new TcpListener(IPAddress.Loopback, 0);
             gateway.Start();
@@ -28,14 +32,9 @@ namespace Telvador.Tests
                     NetworkStream gatewayStream = toGateway.GetStream();
                     gatewayStream.ReadTimeout = 10000;
                     Assert.Equal("10.0.0.6:3389", Loopback.Read(gatewayStream, "10.0.0.6:3389".Length));
-                    send(gatewayStream, "ok");
-
                     NetworkStream rdpStream = rdp.GetStream();
                     rdpStream.ReadTimeout = 10000;
-                    send(rdpStream, "client hello");
-                    Assert.Equal("client hello", Loopback.Read(gatewayStream, 12));
-                    send(gatewayStream, "server hello");
-                    Assert.Equal("server hello", Loopback.Read(rdpStream, 12));
+                    run(rdpStream, gatewayStream);
                 }
             }
             finally
@@ -46,29 +45,26 @@ namespace Telvador.Tests
         }
 
         [Fact]
+        public void ProxyAsksTheGatewayForTheDesktopThenForwardsBothWays()
+        {
+            throughProxy((rdpStream, gatewayStream) =>
+            {
+                send(gatewayStream, "ok");
+                send(rdpStream, "client hello");
+                Assert.Equal("client hello", Loopback.Read(gatewayStream, 12));
+                send(gatewayStream, "server hello");
+                Assert.Equal("server hello", Loopback.Read(rdpStream, 12));
+            });
+        }
+
+        [Fact]
         public void GatewayConnectionIsClosedWhenTheGatewayRefuses()
         {
-            TcpListener gateway = new TcpListener(IPAddress.Loopback, 0);
-            gateway.Start();
-            GatewayProxy proxy = new GatewayProxy("127.0.0.1", ((IPEndPoint)gateway.LocalEndpoint).Port, "10.0.0.6", 3389);
-            proxy.Start();
-            try
+            throughProxy((rdpStream, gatewayStream) =>
             {
-                using (TcpClient rdp = new TcpClient("127.0.0.1", proxy.ClientPort))
-                using (TcpClient toGateway = gateway.AcceptTcpClient())
-                {
-                    NetworkStream gatewayStream = toGateway.GetStream();
-                    gatewayStream.ReadTimeout = 10000;
-                    Loopback.Read(gatewayStream, "10.0.0.6:3389".Length);
-                    send(gatewayStream, "no route");
-                    Assert.Equal(0, gatewayStream.Read(new byte[16], 0, 16));
-                }
-            }
-            finally
-            {
-                proxy.Close();
-                gateway.Stop();
-            }
+                send(gatewayStream, "no route");
+                Assert.Equal(0, gatewayStream.Read(new byte[16], 0, 16));
+            });
         }
     }
 }
