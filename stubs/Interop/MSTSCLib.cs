@@ -1,7 +1,8 @@
 // Stand-in for AxMSTSCLib / MSTSCLib, the interop assemblies of the Remote Desktop ActiveX
 // control (mstscax.dll). It is a plain WinForms control with the members the client sets: Connect()
 // opens a TCP connection to Server:AdvancedSettings7.RDPPort and reports it through OnConnected or
-// OnDisconnected, as the real control does, without drawing a remote desktop.
+// OnDisconnected (also when the far side closes it), as the real control does, without drawing a
+// remote desktop. A disposed control raises nothing.
 using System;
 using System.ComponentModel;
 using System.Net.Sockets;
@@ -83,6 +84,7 @@ namespace AxMSTSCLib
     {
         private const int REASON_LOCAL = 1;
         private const int REASON_SOCKET_FAILED = 516;
+        private const int REASON_SOCKET_CLOSED = 2308;
 
         private readonly MSTSCLib.MsRdpClientAdvancedSettings _settings = new MSTSCLib.MsRdpClientAdvancedSettings();
         private TcpClient _client;
@@ -111,7 +113,8 @@ namespace AxMSTSCLib
         public void EndInit() { }
 
         /// <summary>
-        /// Returns at once; the result comes later on the caller's synchronization context.
+        /// Returns at once; the result comes later on the caller's synchronization context. Once
+        /// connected it reads the connection until the far side closes it, then reports 2308.
         /// </summary>
         public void Connect()
         {
@@ -123,17 +126,35 @@ namespace AxMSTSCLib
                 try
                 {
                     client.Connect(Server, _settings.RDPPort);
-                    context.Post(s =>
-                    {
-                        Connected = 1;
-                        OnConnected?.Invoke(this, EventArgs.Empty);
-                    }, null);
                 }
                 catch (Exception)
                 {
                     client.Close();
-                    context.Post(s => OnDisconnected?.Invoke(this, new IMsTscAxEvents_OnDisconnectedEvent(REASON_SOCKET_FAILED)), null);
+                    Post(context, client, () => OnDisconnected?.Invoke(this, new IMsTscAxEvents_OnDisconnectedEvent(REASON_SOCKET_FAILED)));
+                    return;
                 }
+                Post(context, client, () =>
+                {
+                    Connected = 1;
+                    OnConnected?.Invoke(this, EventArgs.Empty);
+                });
+                byte[] buffer = new byte[4096];
+                try
+                {
+                    NetworkStream stream = client.GetStream();
+                    while (stream.Read(buffer, 0, buffer.Length) > 0)
+                    {
+                    }
+                }
+                catch (Exception)
+                {
+                }
+                client.Close();
+                Post(context, client, () =>
+                {
+                    Connected = 0;
+                    OnDisconnected?.Invoke(this, new IMsTscAxEvents_OnDisconnectedEvent(REASON_SOCKET_CLOSED));
+                });
             });
         }
 
@@ -143,7 +164,22 @@ namespace AxMSTSCLib
             Connected = 0;
             _client?.Close();
             _client = null;
-            context.Post(s => OnDisconnected?.Invoke(this, new IMsTscAxEvents_OnDisconnectedEvent(REASON_LOCAL)), null);
+            Post(context, null, () => OnDisconnected?.Invoke(this, new IMsTscAxEvents_OnDisconnectedEvent(REASON_LOCAL)));
+        }
+
+        /// <summary>
+        /// A disposed control raises nothing, and a connection that Disconnect closed (client
+        /// no longer current) reports nothing more.
+        /// </summary>
+        private void Post(SynchronizationContext context, TcpClient client, Action action)
+        {
+            context.Post(s =>
+            {
+                if (!IsDisposed && (client == null || client == _client))
+                {
+                    action();
+                }
+            }, null);
         }
 
         protected override void Dispose(bool disposing)
@@ -151,6 +187,7 @@ namespace AxMSTSCLib
             if (disposing)
             {
                 _client?.Close();
+                _client = null;
                 Connected = 0;
             }
             base.Dispose(disposing);

@@ -347,7 +347,6 @@ namespace ManagementServer
             Terminal t = State.FindTerminal(r.Args[0]);
             if (t == null)
                 return Fail(new { info = "terminal not found" });
-            t.ReportedState = r.Args[1];
             return Ok(new { place = t.Place, seat_number = t.Seat, state = t.State, system_state = t.SystemState });
         }
 

@@ -84,13 +84,7 @@ namespace ManagementServer
                 if (action == "heartbeat")
                     await Send(receiver, "{\"action\": \"heartbeat\"}");
                 else if (action == "logout")
-                {
-                    lock (State.Sync)
-                    {
-                        State.Events.Add("logout " + mac + " " + DateTime.UtcNow.ToString("o"));
-                    }
                     Console.WriteLine("receiver logout: " + mac);
-                }
             }, socket =>
             {
                 receiver = new Receiver(socket, new SemaphoreSlim(1, 1));

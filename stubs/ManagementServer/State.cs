@@ -13,7 +13,7 @@ namespace ManagementServer
 
     class Terminal
     {
-        public string Id, Mac, Place, Seat, ReportedState;
+        public string Id, Mac, Place, Seat;
         public string State = "WAITING";
         public string SystemState = "UNLOCKED";
     }
@@ -82,7 +82,6 @@ namespace ManagementServer
         public static int HttpPort;
         public static readonly Dictionary<string, Session> Tokens = new();
         public static readonly List<string> ClientLogs = new();
-        public static readonly List<string> Events = new();
         static int nextId = 100;
 
         public static void Load(string path)
@@ -144,7 +143,7 @@ namespace ManagementServer
 
         public static Dictionary<string, object> DesktopEntry(Desktop d)
         {
-            var connections = new List<object> { new { type = "rdp", ip = d.Ip, port = Data.RdpPort } };
+            var connections = new List<object> { new { type = "rdp", ip = d.Ip } };
             string protocol = d.DefaultConnectionType.ToLower();
             if (protocol == "spice" || protocol == "vray")
                 connections.Add(new { type = "spice", console_url = "ws://127.0.0.1:" + HttpPort + "/console/" + d.Id });

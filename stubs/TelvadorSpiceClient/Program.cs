@@ -1,8 +1,11 @@
 // Stand-in for TelvadorSpiceClient.exe, the external SPICE viewer the client starts: it connects
-// to --host/--port, reports the result on stderr the way Desktop.onSpiceOutput reads it, and
-// stays until the peer closes the connection.
+// to --host/--port, sends a few bytes through the channel and reads them back from the console
+// (which echoes), reports the result on stderr the way Desktop.onSpiceOutput reads it, and stays
+// until the peer closes the connection.
 using System;
+using System.IO;
 using System.Net.Sockets;
+using System.Text;
 
 namespace TelvadorSpiceClient
 {
@@ -27,7 +30,24 @@ namespace TelvadorSpiceClient
             TcpClient client = new TcpClient();
             try
             {
+                // 经通道发几个字节并读回：控制台回送后才算通道已连上
                 client.Connect(host, port);
+                NetworkStream stream = client.GetStream();
+                byte[] probe = Encoding.ASCII.GetBytes("REDQ");
+                stream.Write(probe, 0, probe.Length);
+                byte[] echo = new byte[probe.Length];
+                for (int read = 0, length; read < echo.Length; read += length)
+                {
+                    length = stream.Read(echo, read, echo.Length - read);
+                    if (length <= 0)
+                    {
+                        throw new IOException("channel closed");
+                    }
+                }
+                if (Encoding.ASCII.GetString(echo) != "REDQ")
+                {
+                    throw new IOException("unexpected reply");
+                }
             }
             catch (Exception)
             {

@@ -63,6 +63,9 @@ namespace Telvador.Tests
                 Assert.Equal(SpiceStatus.SUCCESS, connection.Connect());
                 using (TcpClient channel = proxyPort.AcceptTcpClient())
                 {
+                    // The viewer reports its channel once the console (here an echo) answers.
+                    NetworkStream echo = channel.GetStream();
+                    new Thread(() => { try { echo.CopyTo(echo); } catch (Exception) { } }) { IsBackground = true }.Start();
                     string line;
                     Assert.True(output.TryTake(out line, Loopback.Wait));
                     Assert.Equal("telvador:new display channel", line);
