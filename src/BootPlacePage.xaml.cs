@@ -223,6 +223,7 @@ namespace Telvador
             }
 
             ShutdownBox box = new ShutdownBox();
+            box.messageTextBlock.Text = "确定要关闭课室" + place + "的全部终端吗？";
             if (box.ShowDialog() != true)
             {
                 return;

@@ -62,7 +62,6 @@ namespace Telvador
             // 初始化各界面显示状态
             loginTabControl.SelectedIndex = ConfigUtil.LoginTab;
             keepAccountCheckBox.IsChecked = ConfigUtil.KeepAccount;
-            autoTerminalLoginCheckBox.IsChecked = ConfigUtil.AutoTerminalLogin;
             loginButton.IsEnabled = true;
 
             // 清空上一个用户的输入，记住密码时填入保存的账户
@@ -228,11 +227,6 @@ namespace Telvador
         private void keepAccountCheckBox_Click(object sender, RoutedEventArgs e)
         {
             ConfigUtil.KeepAccount = keepAccountCheckBox.IsChecked == true;
-        }
-
-        private void autoTerminalLoginCheckBox_Click(object sender, RoutedEventArgs e)
-        {
-            ConfigUtil.AutoTerminalLogin = autoTerminalLoginCheckBox.IsChecked == true;
         }
 
         private void Page_KeyDown(object sender, KeyEventArgs e)

@@ -1,3 +1,4 @@
+using System.Reflection;
 using Xunit;
 
 namespace Telvador.Tests
@@ -14,6 +15,8 @@ namespace Telvador.Tests
         public void CheckUpdateComparesTheServersWindowsVersion()
         {
             ConfigUtil.InitializeConfigData();
+            // IsXP comes from the OS version, under Mono the kernel's; the check runs only off XP.
+            typeof(ConfigUtil).GetField("_isXP", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
             int port = Loopback.FreePort();
             string server = "http://127.0.0.1:" + port;
             ConfigUtil.Server = server;
