@@ -4,6 +4,7 @@
 // until the peer closes the connection.
 using System;
 using System.IO;
+using System.Linq;
 using System.Net.Sockets;
 using System.Text;
 
@@ -28,11 +29,12 @@ namespace TelvadorSpiceClient
             }
 
             TcpClient client = new TcpClient();
+            NetworkStream stream;
             try
             {
                 // 经通道发几个字节并读回：控制台回送后才算通道已连上
                 client.Connect(host, port);
-                NetworkStream stream = client.GetStream();
+                stream = client.GetStream();
                 byte[] probe = Encoding.ASCII.GetBytes("REDQ");
                 stream.Write(probe, 0, probe.Length);
                 byte[] echo = new byte[probe.Length];
@@ -44,7 +46,7 @@ namespace TelvadorSpiceClient
                         throw new IOException("channel closed");
                     }
                 }
-                if (Encoding.ASCII.GetString(echo) != "REDQ")
+                if (!echo.SequenceEqual(probe))
                 {
                     throw new IOException("unexpected reply");
                 }
@@ -61,7 +63,6 @@ namespace TelvadorSpiceClient
             byte[] buffer = new byte[4096];
             try
             {
-                NetworkStream stream = client.GetStream();
                 while (stream.Read(buffer, 0, buffer.Length) > 0)
                 {
                 }
