@@ -5,6 +5,7 @@
 // remote desktop. A disposed control raises nothing.
 using System;
 using System.ComponentModel;
+using System.IO;
 using System.Net.Sockets;
 using System.Threading;
 using System.Windows.Forms;
@@ -138,13 +139,9 @@ namespace AxMSTSCLib
                     Connected = 1;
                     OnConnected?.Invoke(this, EventArgs.Empty);
                 });
-                byte[] buffer = new byte[4096];
                 try
                 {
-                    NetworkStream stream = client.GetStream();
-                    while (stream.Read(buffer, 0, buffer.Length) > 0)
-                    {
-                    }
+                    client.GetStream().CopyTo(Stream.Null);
                 }
                 catch (Exception)
                 {

@@ -37,18 +37,10 @@ namespace TelvadorSpiceClient
                 stream = client.GetStream();
                 byte[] probe = Encoding.ASCII.GetBytes("REDQ");
                 stream.Write(probe, 0, probe.Length);
-                byte[] echo = new byte[probe.Length];
-                for (int read = 0, length; read < echo.Length; read += length)
+                // 通道先关闭时读回的字节不足
+                if (!new BinaryReader(stream).ReadBytes(probe.Length).SequenceEqual(probe))
                 {
-                    length = stream.Read(echo, read, echo.Length - read);
-                    if (length <= 0)
-                    {
-                        throw new IOException("channel closed");
-                    }
-                }
-                if (!echo.SequenceEqual(probe))
-                {
-                    throw new IOException("unexpected reply");
+                    throw new IOException("no echo");
                 }
             }
             catch (Exception)
@@ -60,12 +52,9 @@ namespace TelvadorSpiceClient
             Console.Error.WriteLine("telvador:new display channel");
 
             // 读到对方关闭为止
-            byte[] buffer = new byte[4096];
             try
             {
-                while (stream.Read(buffer, 0, buffer.Length) > 0)
-                {
-                }
+                stream.CopyTo(Stream.Null);
             }
             catch (Exception)
             {
