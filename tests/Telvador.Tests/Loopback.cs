@@ -62,26 +62,9 @@ namespace Telvador.Tests
         /// <summary>
         /// Reads count bytes, or fewer when the peer closes first.
         /// </summary>
-        public static byte[] ReadBytes(Stream stream, int count)
-        {
-            byte[] buffer = new byte[count];
-            int read = 0;
-            while (read < count)
-            {
-                int n = stream.Read(buffer, read, count - read);
-                if (n == 0)
-                {
-                    Array.Resize(ref buffer, read);
-                    break;
-                }
-                read += n;
-            }
-            return buffer;
-        }
-
         public static string Read(Stream stream, int count)
         {
-            return Encoding.ASCII.GetString(ReadBytes(stream, count));
+            return Encoding.ASCII.GetString(new BinaryReader(stream).ReadBytes(count));
         }
     }
 
@@ -194,7 +177,7 @@ namespace Telvador.Tests
 
         private byte[] readBytes(int count)
         {
-            byte[] data = Loopback.ReadBytes(_stream, count);
+            byte[] data = new BinaryReader(_stream).ReadBytes(count);
             Assert.Equal(count, data.Length);
             return data;
         }
