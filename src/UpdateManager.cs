@@ -24,7 +24,8 @@ namespace Telvador
                 return false;
             if (String.IsNullOrEmpty(ConfigUtil.Server))//无server,不连接WEB 不做更新
                 return false;
-            if (getVersionInfo() && UpdateVersion.CompareTo(ConfigUtil.Version) > 0)
+            Version updateVersion;
+            if (getVersionInfo() && Version.TryParse(UpdateVersion, out updateVersion) && updateVersion.CompareTo(new Version(ConfigUtil.Version)) > 0)
             {
                 LogWriter.WriteLog(Log.Level.INFO, "发现新版本 " + UpdateVersion + " " + DownloadUrl);
                 return true;
@@ -104,12 +105,26 @@ namespace Telvador
             
             Stream responseStream = webResponse.GetResponseStream();
             if (responseStream == null) //请求失败
+            {
+                webResponse.Close();
                 return false;
+            }
             XmlDocument xmlDocument = new XmlDocument();
             xmlDocument.XmlResolver = null;
-            xmlDocument.Load(responseStream);
-            responseStream.Close();
-            webResponse.Close();
+            try
+            {
+                xmlDocument.Load(responseStream);
+            }
+            catch (Exception e)
+            {
+                LogWriter.WriteLog(Level.ERROR, "check update response error:" + e.Message);
+                return false;
+            }
+            finally
+            {
+                responseStream.Close();
+                webResponse.Close();
+            }
             XmlNode xmlNode = xmlDocument.SelectSingleNode("items");
             if (xmlNode == null)
                 return false;
@@ -118,7 +133,8 @@ namespace Telvador
             {
                 foreach (XmlNode i in xmlNodeList)
                 {
-                    if (i.SelectSingleNode("os").InnerText == "windows")
+                    var os = i.SelectSingleNode("os");
+                    if (os != null && os.InnerText == "windows")
                     {
                         var url = i.SelectSingleNode("url");
                         string Url = url != null ? url.InnerText : ("");

@@ -35,6 +35,13 @@ namespace Telvador.Tests
 
             // No server answering: no update, and no exception.
             Assert.False(UpdateManager.CheckUpdate());
+
+            // Versions compare component by component, so 1.10 is newer than 1.9.
+            typeof(ConfigUtil).GetField("_version", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, "1.9.0.0");
+            using (Loopback.Serve(port, 200, versionInfo("1.10.0")))
+            {
+                Assert.True(UpdateManager.CheckUpdate());
+            }
         }
     }
 }
