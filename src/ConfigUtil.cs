@@ -425,7 +425,7 @@ namespace Telvador
                 if (_classification != value)
                 {
                     _classification = value;
-                    ConfManager.GetManager().SetConfigItem(KEY_CLASSIFICATION, _classification.ToString());
+                    ConfManager.GetManager().SetConfigItem(KEY_CLASSIFICATION, _classification);
                 }
             }
         }

@@ -77,13 +77,15 @@ namespace Telvador
 
             try
             {
-                FileStream fileStream = new FileStream(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ACCOUNT_FILE), FileMode.Create, FileAccess.Write);
-                DESCryptoServiceProvider desc = new DESCryptoServiceProvider();
-                CryptoStream cryptoStream = new CryptoStream(fileStream, desc.CreateEncryptor(key, vector), CryptoStreamMode.Write);
-                byte[] input = Encoding.ASCII.GetBytes(Encode(password));
-                cryptoStream.Write(input, 0, input.Length);
-                cryptoStream.Close();
-                fileStream.Close();
+                using (FileStream fileStream = new FileStream(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ACCOUNT_FILE), FileMode.Create, FileAccess.Write))
+                {
+                    DESCryptoServiceProvider desc = new DESCryptoServiceProvider();
+                    CryptoStream cryptoStream = new CryptoStream(fileStream, desc.CreateEncryptor(key, vector), CryptoStreamMode.Write);
+                    byte[] input = Encoding.ASCII.GetBytes(Encode(password));
+                    cryptoStream.Write(input, 0, input.Length);
+                    cryptoStream.Close();
+                    fileStream.Close();
+                }
             }
             catch (Exception err)
             {
@@ -98,14 +100,16 @@ namespace Telvador
 
             try
             {
-                FileStream fileStream = new FileStream(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ACCOUNT_FILE), FileMode.Open, FileAccess.Read);
-                DESCryptoServiceProvider desc = new DESCryptoServiceProvider();
-                CryptoStream cryptoStream = new CryptoStream(fileStream, desc.CreateDecryptor(key, vector), CryptoStreamMode.Read);
-                string output = Decode(new StreamReader(cryptoStream).ReadToEnd());
-                fileStream.Close();
-                cryptoStream.Close();
+                using (FileStream fileStream = new FileStream(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ACCOUNT_FILE), FileMode.Open, FileAccess.Read))
+                {
+                    DESCryptoServiceProvider desc = new DESCryptoServiceProvider();
+                    CryptoStream cryptoStream = new CryptoStream(fileStream, desc.CreateDecryptor(key, vector), CryptoStreamMode.Read);
+                    string output = Decode(new StreamReader(cryptoStream).ReadToEnd());
+                    fileStream.Close();
+                    cryptoStream.Close();
 
-                return output;
+                    return output;
+                }
             }
             catch (Exception err)
             {

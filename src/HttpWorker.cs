@@ -576,11 +576,13 @@ namespace Telvador
 
                     if (data != null)
                     {
-                        LogWriter.WriteLog(Level.INFO, url + " Request: " + Encoding.UTF8.GetString(data));
+                        // 修改密码的请求数据含明文密码，不写入日志
+                        LogWriter.WriteLog(Level.INFO, url + " Request: " + (url.EndsWith(URL_RESET_PASSWORD) ? "******" : Encoding.UTF8.GetString(data)));
                         request.ContentType = CONTENT_TYPE;
-                        Stream stream = request.GetRequestStream();
-                        stream.Write(data, 0, data.Length);
-                        stream.Close();
+                        using (Stream stream = request.GetRequestStream())
+                        {
+                            stream.Write(data, 0, data.Length);
+                        }
                     }
 
                     IAsyncResult result = request.BeginGetResponse(callback, request);
@@ -658,8 +660,9 @@ namespace Telvador
                         SetLogin(param.Data, _user.Username, _user.Password);
                     }
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
+                    LogWriter.WriteLog(Level.ERROR, "token 重新验证失败:" + e.Message);
                 }
             }
             return _token;
@@ -699,10 +702,14 @@ namespace Telvador
 
                 new_stream.Close();
                 new_reader.Close();
-                response.Close();
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                LogWriter.WriteLog(Level.ERROR, response.ResponseUri + " Response parse error:" + e.Message);
+            }
+            finally
+            {
+                response.Close();
             }
         }
     }

@@ -333,13 +333,13 @@ namespace Telvador
             // The flag is set first so code run by the hook and registry steps already sees lock
             // mode on.
             ConfigUtil.LockMode = true;
-            // CurrentWindow is checked for null here but dereferenced unconditionally below, so
-            // callers need a live main window.
+            // Without a main window yet only the window steps are skipped; the main window
+            // applies lock mode itself once it exists.
             if (MainNavigationWindow.CurrentWindow != null)
             {
                 MainNavigationWindow.CurrentWindow.ShowInTaskbar = false;
+                MainNavigationWindow.CurrentWindow.Topmost = true;
             }
-            MainNavigationWindow.CurrentWindow.Topmost = true;
             Console.WriteLine("set lock");
             RegistryEditor.DisableTaskManager();
             KeyboardHookManager.GetManager().HookLockMode();
@@ -360,8 +360,8 @@ namespace Telvador
             if (MainNavigationWindow.CurrentWindow != null)
             {
                 MainNavigationWindow.CurrentWindow.ShowInTaskbar = true;
+                MainNavigationWindow.CurrentWindow.Topmost = false;
             }
-            MainNavigationWindow.CurrentWindow.Topmost = false;
             RegistryEditor.EnableTaskManager();
             KeyboardHookManager.GetManager().HookUnlockMode();
         }
