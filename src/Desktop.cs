@@ -352,6 +352,10 @@ namespace Telvador {
             // A non-zero result from Connect is treated as failure to start the viewer.
             if (result != 0) {
                 Application.Current.Dispatcher.Invoke(() => {
+                    if (_webSocketProxy != null) {
+                        _webSocketProxy.CloseProxy();
+                        _webSocketProxy = null;
+                    }
                     Directory.SetCurrentDirectory(_currentDirectory);
                     onDisconnected(this, new DisconnectedEventArgs(Ip, Properties.Resources.connect_failed));
                 });
@@ -395,6 +399,9 @@ namespace Telvador {
             Timer.Dispose();
             Application.Current.Dispatcher.Invoke(() => {
                 LogWriter.WriteLog(Log.Level.ERROR, Ip + "连接超时");
+                if (_rdGateway != null) {
+                    _gatewayProxy.Close();
+                }
                 AxRdp.Dispose();
                 onDisconnected(this, new DisconnectedEventArgs(Ip, "连接超时"));
             });

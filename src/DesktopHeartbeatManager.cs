@@ -44,34 +44,41 @@ namespace Telvador
         /// </summary>
         public void StartDesktopHeartbeat(Desktop desktop)
         {
-            if (!_desktopList.Contains(desktop))
+            // 与计时器线程互斥访问列表，避免计时器在新桌面加入后停止
+            lock (_desktopList)
             {
-                _desktopList.Add(desktop);
-            }
+                if (!_desktopList.Contains(desktop))
+                {
+                    _desktopList.Add(desktop);
+                }
 
-            if (!_timer.Enabled)
-            {
-                timerElapsed();
-                _timer.Start();
+                if (!_timer.Enabled)
+                {
+                    timerElapsed();
+                    _timer.Start();
+                }
             }
         }
 
         private void timerElapsed()
         {
-            foreach (Desktop desktop in _desktopList.ToList())
+            lock (_desktopList)
             {
-                if (!desktop.IsConnected())
+                foreach (Desktop desktop in _desktopList.ToList())
                 {
-                    _desktopList.Remove(desktop);
-                    continue;
+                    if (!desktop.IsConnected())
+                    {
+                        _desktopList.Remove(desktop);
+                        continue;
+                    }
+
+                    postDesktopHeartbeat(desktop);
                 }
 
-                postDesktopHeartbeat(desktop);
-            }
-
-            if (_desktopList.Count == 0)
-            {
-                _timer.Stop();
+                if (_desktopList.Count == 0)
+                {
+                    _timer.Stop();
+                }
             }
         }
 

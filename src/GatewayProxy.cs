@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -18,7 +19,7 @@ namespace Telvador
         private int clientPort;
         private bool isWorking;
         private Socket gatewayProxySocket;
-        private ForwardSocketPair forwardSocketPair;
+        private List<ForwardSocketPair> forwardSocketPairs = new List<ForwardSocketPair>();
 
         private string rdGatewayAddress;
         private int rdGatewayPort;
@@ -48,10 +49,13 @@ namespace Telvador
         public void Close()
         {
             CloseSocket(gatewayProxySocket, true);
-            if (forwardSocketPair != null)
+            lock (forwardSocketPairs)
             {
-                CloseSocket(forwardSocketPair.FromSocket, true);
-                CloseSocket(forwardSocketPair.ToSocket, true);
+                foreach (ForwardSocketPair forwardSocketPair in forwardSocketPairs)
+                {
+                    CloseSocket(forwardSocketPair.FromSocket, true);
+                    CloseSocket(forwardSocketPair.ToSocket, true);
+                }
             }
 
             isWorking = false;
@@ -146,6 +150,8 @@ namespace Telvador
                     {
                         result = false;
                         LogWriter.WriteLog(Level.ERROR, "rdGatewaySocket connect timeout");
+                        CloseSocket(fromSocket, true);
+                        CloseSocket(rdGatewaySocket, true);
                     }
                 }
                 catch (Exception e)
@@ -168,11 +174,22 @@ namespace Telvador
                         LogWriter.WriteLog(Level.ERROR, "rdGatwaySocket send error: " + e.ToString());
                         CloseSocket(fromSocket, true);
                         CloseSocket(rdGatewaySocket, true);
-                        break;
+                        continue;
                     }
 
                     byte[] receiveData = new byte[1024];
-                    int receiveLength = rdGatewaySocket.Receive(receiveData);
+                    int receiveLength;
+                    try
+                    {
+                        receiveLength = rdGatewaySocket.Receive(receiveData);
+                    }
+                    catch (Exception e)
+                    {
+                        LogWriter.WriteLog(Level.ERROR, "rdGatwaySocket receive error: " + e.ToString());
+                        CloseSocket(fromSocket, true);
+                        CloseSocket(rdGatewaySocket, true);
+                        continue;
+                    }
                     string receiveMsg = Encoding.ASCII.GetString(receiveData, 0, receiveLength);
                     if (receiveMsg.Contains("ok"))
                     {
@@ -189,7 +206,10 @@ namespace Telvador
                             IsBackground = true
                         };
                         forwardRDPToVMThread.Start(forwardRDPToVM);
-                        forwardSocketPair = forwardRDPToVM;
+                        lock (forwardSocketPairs)
+                        {
+                            forwardSocketPairs.Add(forwardRDPToVM);
+                        }
 
                         ForwardSocketPair forwardVMToRDP = new ForwardSocketPair
                         {
@@ -205,6 +225,7 @@ namespace Telvador
                     }
                     else
                     {
+                        CloseSocket(fromSocket, true);
                         CloseSocket(rdGatewaySocket, true);
                     }
                 }
@@ -226,6 +247,9 @@ namespace Telvador
                 {
                     toSocket.Send(buffer, 0, length, SocketFlags.None);
                 }
+                // 一端正常关闭时，两端的连接一并关闭
+                CloseSocket(fromSocket, true);
+                CloseSocket(toSocket, true);
             }
             catch (Exception)
             {
@@ -239,11 +263,15 @@ namespace Telvador
             try
             {
                 socket.Shutdown(SocketShutdown.Both);
-                socket.Close();
             }
             catch (Exception e)
             {
                 Console.WriteLine(e.ToString());
+            }
+            finally
+            {
+                // 监听中或未连接的socket无法Shutdown，仍需关闭
+                socket?.Close();
             }
         }
     }

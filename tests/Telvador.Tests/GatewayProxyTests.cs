@@ -54,17 +54,72 @@ namespace Telvador.Tests
                 Assert.Equal("client hello", Loopback.Read(gatewayStream, 12));
                 send(gatewayStream, "server hello");
                 Assert.Equal("server hello", Loopback.Read(rdpStream, 12));
+
+                // The desktop ends the session: the RDP client's connection ends too.
+                gatewayStream.Close();
+                Assert.Equal(0, rdpStream.Read(new byte[16], 0, 16));
             });
         }
 
         [Fact]
-        public void GatewayConnectionIsClosedWhenTheGatewayRefuses()
+        public void BothConnectionsAreClosedWhenTheGatewayRefuses()
         {
             throughProxy((rdpStream, gatewayStream) =>
             {
                 send(gatewayStream, "no route");
                 Assert.Equal(0, gatewayStream.Read(new byte[16], 0, 16));
+                Assert.Equal(0, rdpStream.Read(new byte[16], 0, 16));
             });
+        }
+
+        private static void assertClosed(int proxyPort)
+        {
+            using (TcpClient rdp = new TcpClient("127.0.0.1", proxyPort))
+            {
+                rdp.GetStream().ReadTimeout = 10000;
+                Assert.Equal(0, rdp.GetStream().Read(new byte[16], 0, 16));
+            }
+        }
+
+        [Fact]
+        public void ProxyServesTheNextClientAfterAFailedHandshakeAndStopsOnClose()
+        {
+            int gatewayPort = Loopback.FreePort();
+            GatewayProxy proxy = new GatewayProxy("127.0.0.1", gatewayPort, "10.0.0.6", 3389);
+            proxy.Start();
+
+            // The gateway refuses the connection.
+            assertClosed(proxy.ClientPort);
+
+            TcpListener gateway = new TcpListener(IPAddress.Loopback, gatewayPort);
+            gateway.Start();
+            try
+            {
+                // The gateway resets the connection instead of answering.
+                using (TcpClient rdp = new TcpClient("127.0.0.1", proxy.ClientPort))
+                {
+                    TcpClient toGateway = gateway.AcceptTcpClient();
+                    Assert.Equal("10.0.0.6:3389", Loopback.Read(toGateway.GetStream(), "10.0.0.6:3389".Length));
+                    toGateway.LingerState = new LingerOption(true, 0);
+                    toGateway.Close();
+                    rdp.GetStream().ReadTimeout = 10000;
+                    Assert.Equal(0, rdp.GetStream().Read(new byte[16], 0, 16));
+                }
+
+                using (TcpClient rdp = new TcpClient("127.0.0.1", proxy.ClientPort))
+                {
+                    var accept = gateway.AcceptTcpClientAsync();
+                    Assert.True(accept.Wait(Loopback.Wait), "the proxy stopped serving");
+                    accept.Result.Close();
+                }
+            }
+            finally
+            {
+                gateway.Stop();
+            }
+
+            proxy.Close();
+            Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", proxy.ClientPort));
         }
     }
 }
