@@ -8,6 +8,7 @@ using Microsoft.Win32;
 using System.ComponentModel;
 
 using AxMSTSCLib;
+using Telvador.Log;
 
 namespace Telvador
 {
@@ -134,7 +135,7 @@ namespace Telvador
                 rdpClient.AdvancedSettings7.MaxReconnectAttempts = 20;
                 rdpClient.AdvancedSettings7.ConnectionBarShowMinimizeButton = false;
                 rdpClient.AdvancedSettings7.ConnectionBarShowRestoreButton = false;
-                rdpClient.AdvancedSettings7.AuthenticationLevel = 0;
+                rdpClient.AdvancedSettings7.AuthenticationLevel = 2;
                 rdpClient.AdvancedSettings7.AudioRedirectionMode = (uint)(_enableAudio ? 0 : 2);
                 rdpClient.AdvancedSettings7.BitmapVirtualCache32BppSize = 48;
                 rdpClient.AdvancedSettings7.ConnectionBarShowPinButton = false;
@@ -143,7 +144,7 @@ namespace Telvador
                 rdpClient.AdvancedSettings7.RedirectDevices = true;
                 rdpClient.AdvancedSettings7.RedirectPOSDevices = true;
                 rdpClient.AdvancedSettings7.ConnectToAdministerServer = false;
-                rdpClient.AdvancedSettings7.EnableCredSspSupport = false;
+                rdpClient.AdvancedSettings7.EnableCredSspSupport = true;
                 rdpClient.AdvancedSettings7.RelativeMouseMode = false;
 
                 rdpClient.AdvancedSettings7.DisableRdpdr = 0;
@@ -151,12 +152,14 @@ namespace Telvador
                 RegistryKey registryKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Terminal Server Client\\Default\\AddIns\\USB Redirector RDP Edition", false);
                 if (registryKey != null)
                 {
-                    rdpClient.AdvancedSettings.PluginDlls = registryKey.GetValue("Name").ToString();
+                    rdpClient.AdvancedSettings.PluginDlls = registryKey.GetValue("Name", "").ToString();
+                    registryKey.Close();
                 }
                 Console.WriteLine("axrdp6 set params");
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                LogWriter.WriteLog(Level.ERROR, "axrdp6 set params error: " + e.ToString());
             }
         }
         #endregion

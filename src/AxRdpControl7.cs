@@ -3,6 +3,7 @@ using System.Windows.Forms;
 using AxMSTSCLib;
 using MSTSCLib;
 using Microsoft.Win32;
+using Telvador.Log;
 
 namespace Telvador
 {
@@ -117,7 +118,8 @@ namespace Telvador
                 string addIns = "";
                 if (regkeyUsbDriverFlag != null)
                 {
-                    addIns = regkeyUsbDriverFlag.GetValue("Name").ToString();
+                    addIns = regkeyUsbDriverFlag.GetValue("Name", "").ToString();
+                    regkeyUsbDriverFlag.Close();
                 }
                 RegistryKey regkeyPluginDlls = RKLM.OpenSubKey(@"Software\Microsoft\Terminal Server Client\Default\AddIns\TsClientPlgn", false);
                 if (regkeyPluginDlls != null)
@@ -126,7 +128,8 @@ namespace Telvador
                     {
                         addIns = addIns + ",";
                     }
-                    addIns = addIns + regkeyPluginDlls.GetValue("Name").ToString();
+                    addIns = addIns + regkeyPluginDlls.GetValue("Name", "").ToString();
+                    regkeyPluginDlls.Close();
                 }
                 
                 if (addIns.Length > 0)
@@ -134,9 +137,9 @@ namespace Telvador
                     rdpClient.AdvancedSettings.PluginDlls = addIns;
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
-
+                LogWriter.WriteLog(Level.ERROR, "axrdp7 set params error: " + e.ToString());
             }
         }
 
