@@ -149,8 +149,6 @@ namespace Telvador
         {
             InitializeComponent();
             _desktop = desktop;
-            // add windowsinit event
-            SystemEvents.DisplaySettingsChanged += displaySettingsChanged;
             minimizedMenu.MouseEnter += new System.Windows.Input.MouseEventHandler(delegate (object sender, System.Windows.Input.MouseEventArgs e)
             {//minimized toolbar
                 menuPopup.IsOpen = true; 
@@ -212,10 +210,12 @@ namespace Telvador
             rdpClientHost.Focus();
             _desktop.AxRdp.Focus();
 
-            // These subscriptions are removed only in connected. Page_Loaded adds them again on
-            // every load.
+            // These subscriptions are removed in Page_Unloaded (and in connected). Page_Loaded adds
+            // them again on every load.
             _desktop.Connected += new ConnectedEventHandler(connected);
             _desktop.Disconnected += new DisconnectedEventHandler(disconnected);
+            // add windowsinit event
+            SystemEvents.DisplaySettingsChanged += displaySettingsChanged;
             //tips
             string curPosition = ConfManager.GetManager().GetConfigItem("menuLocation");
             tipsPopup.IsOpen = false;
@@ -305,6 +305,11 @@ namespace Telvador
         /// <param name="e">事件参数</param>
         private void Page_Unloaded(object sender, RoutedEventArgs e)
         {
+            // 离开界面后不再响应桌面和显示设置的事件，也停止防待机定时器；再次加载时在Page_Loaded中重新订阅和启动
+            _desktop.Connected -= new ConnectedEventHandler(connected);
+            _desktop.Disconnected -= new DisconnectedEventHandler(disconnected);
+            SystemEvents.DisplaySettingsChanged -= displaySettingsChanged;
+            _clickTimer.Stop();
             // The detector window is closed before the detector is disposed.
             _driveDetector.detectorWindow.Close();
             _driveDetector.Dispose();
