@@ -441,6 +441,9 @@ namespace Telvador
             // leaves, and anything else is only logged.
             HttpWorker.GetWorker().GetDesktopStatus(_desktop.Id, delegate (IAsyncResult result) {
                 Dispatcher.Invoke(new Action(delegate () {
+                    // 等待桌面状态期间已离开本界面（如点击返回），不再重连或跳转
+                    if (!this.IsLoaded)
+                        return;
                     HttpResponseParam param = HttpWorker.GetResponseParam(result);
                     if (param.Status.Contains("success"))
                     {
