@@ -805,12 +805,24 @@ namespace Telvador
                     return;
                 }
                 // The delay runs on its own thread so the UI stays responsive. The connect goes
-                // back to the Dispatcher, where desktopConnect's guards check the state again.
+                // back to the Dispatcher, where the desktop is looked up again by Id, because a
+                // refresh meanwhile may have emptied or rebuilt the list, and desktopConnect's
+                // guards check the state again.
                 showInfoText("获取桌面成功，5秒后自动连接");
+                string autoConnectId = _desktopList[0].Id;
                 (new Thread(() =>
                 {
                     Thread.Sleep(5000);
-                    this.Dispatcher.Invoke((Action)(() => { desktopConnect(_desktopList[0]); }));
+                    this.Dispatcher.Invoke((Action)(() =>
+                    {
+                        foreach (var item in _desktopList)
+                        {
+                            if (item.Id == autoConnectId)
+                            {
+                                desktopConnect(item);
+                            }
+                        }
+                    }));
                 })).Start();
             }
         }
@@ -868,6 +880,7 @@ namespace Telvador
                     if (currentDesktop.TimerCount > 10 || hrp.StatusCode != System.Net.HttpStatusCode.OK)
                     {
                         failureAction.Invoke();
+                        return;
                     }
                     if (currentDesktop.Timer != null)
                         currentDesktop.Timer.Change(5000, Timeout.Infinite);
@@ -1079,6 +1092,7 @@ namespace Telvador
                 desktop.Loading = false;
                 _refreshTimer.Start();
                 showWarningText(Properties.Resources.connect_failed);
+                refreshButton.IsEnabled = true;
             };
             desktop.Loading = true;
             HttpWorker.GetWorker().DesktopAction(desktop.Id, "resume", delegate(IAsyncResult result)
@@ -1096,6 +1110,7 @@ namespace Telvador
                     {
                         desktop.Loading = false;
                         _refreshTimer.Start();
+                        refreshButton.IsEnabled = true;
                         // A desktop that was already active counts as a successful resume for the
                         // user. Only the log records the refused request.
                         if (((string)hrp.Data["vm_status"]).ToLower() == "active")
