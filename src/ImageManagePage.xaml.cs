@@ -140,11 +140,18 @@ namespace Telvador
             this.getImages();
             this.getImageInstances();
             _DeleteInstanceTimer.Start();
+
+            // 镜像生成中离开界面时只暂停了检测，重新显示时继续检测
+            if (this.NewImageName != null)
+            {
+                _imageListTimer.Start();
+            }
         }
 
         private void Page_Unloaded(object sender, RoutedEventArgs e)
         {
-            this.resetImageListTimer();
+            // Only pauses the image watch. NewImageName stays, so Page_Loaded resumes it.
+            _imageListTimer.Stop();
         }
 
 
@@ -245,15 +252,23 @@ namespace Telvador
                 if (param.Data.ContainsKey("instance_list"))
                 {
                     ArrayList list = (ArrayList)param.Data["instance_list"];
+                    List<Desktop> oldInstanceList = new List<Desktop>(_instanceList);
                     _instanceList.Clear();
 
                     foreach (Desktop desktop in Desktop.GetDesktopList(list))
                     {
                         // Only the instance named NewInstanceName gets a loading state and a
                         // one-shot availability check, due after 15 s. detectDesktopActive
-                        // reschedules it.
+                        // reschedules it. While an earlier check is still loading, its object is
+                        // kept in the list, so a refresh starts no second check.
                         if (this.NewInstanceName == desktop.Name)   //新建的实例，显示加载图片,并自动检测可用性
                         {
+                            Desktop detecting = oldInstanceList.Find(item => item.Id == desktop.Id && item.Loading);
+                            if (detecting != null)
+                            {
+                                _instanceList.Add(detecting);
+                                continue;
+                            }
                             desktop.Loading = true;
                             // Timeout.Infinite makes this a one-shot timer. Repeats come only from
                             // Timer.Change in the callback.
@@ -285,10 +300,12 @@ namespace Telvador
             Action failureComdition = () =>
             {
                 LogWriter.WriteLog(Level.INFO, "获取镜像数失败" + HttpWorker.GetWorker().User.Username);
+                createImageButton.IsEnabled = true;
                 return;
             };
             HttpWorker.GetWorker().CheckImageNumber(result => this.Dispatcher.Invoke(new Action(() =>
             {
+                createImageButton.IsEnabled = true;
                 HttpResponseParam param = HttpWorker.GetResponseParam(result);
 
                 if (param.Status.Contains("success") && param.Data.ContainsKey("check_result"))
@@ -605,6 +622,12 @@ namespace Telvador
 
                 }
 
+                // 检测已结束（如本次生成成功）时定时器已复位，不再改动间隔和计数
+                if (this.NewImageName == null)
+                {
+                    return;
+                }
+
                 // Only the first poll uses the 15 s interval. Every later poll waits 30 s.
                 _imageListTimer.Interval = REFRESH_INTERVAL_LONG;
                 _imageListTimerCount++;
@@ -613,6 +636,7 @@ namespace Telvador
                 if (!newImageExist && _imageListTimerCount > 1)
                 {
                     failureAction();
+                    return;
                 }
 
                 //超时，失败
@@ -816,6 +840,7 @@ namespace Telvador
                 currentDesktop.Timer.Dispose();
 
                 currentDesktop.TimerCount = 0;
+                currentDesktop.Loading = false;
             };
 
             HttpWorker.GetWorker().GetImageInstances(result => this.Dispatcher.Invoke(new Action(() =>
@@ -856,6 +881,10 @@ namespace Telvador
                     showInfoText("删除镜像实例" + currentDesktop.Name + "成功");
                     this.getImageInstances();
                 }
+                else
+                {
+                    failureAction();
+                }
             })), failureAction);
         }
 
@@ -863,7 +892,8 @@ namespace Telvador
 
         private void diagnoseDesktop(Desktop desktop)
         {
-            // Image polling pauses during diagnosis. Both failure branches restart it.
+            // Image polling pauses during diagnosis. Every reply restarts it, but only while an
+            // image generation is pending.
             this._imageListTimer.Stop();
 
             refreshButton.IsEnabled = false;
@@ -872,7 +902,10 @@ namespace Telvador
             Action failureAction = () =>
             {
                 desktop.Loading = false;
-                this._imageListTimer.Start();
+                if (this.NewImageName != null)
+                {
+                    this._imageListTimer.Start();
+                }
 
                 showWarningText(Properties.Resources.connect_failed);
 
@@ -895,6 +928,12 @@ namespace Telvador
                     LogWriter.WriteLog(Level.INFO, "诊断结果：" + ret["diagnose_result"] + "，诊断建议：" + ret["diagnose_suggestion"]);
 
                     this.getImageInstances();
+                    desktop.Loading = false;
+                    refreshButton.IsEnabled = true;
+                    if (this.NewImageName != null)
+                    {
+                        this._imageListTimer.Start();
+                    }
                     DiagnoseTipsBox.messageLabel1.Text = ret["diagnose_result"];
                     DiagnoseTipsBox.messageLabel3.Text = ret["diagnose_suggestion"];
 
@@ -908,7 +947,10 @@ namespace Telvador
                 else if ((string)param.Data["action"] == "diagnose")
                 {
                     desktop.Loading = false;
-                    this._imageListTimer.Start();
+                    if (this.NewImageName != null)
+                    {
+                        this._imageListTimer.Start();
+                    }
 
                     showWarningText(Properties.Resources.connect_failed);
 
@@ -925,6 +967,12 @@ namespace Telvador
                     LogWriter.WriteLog(Level.INFO, "诊断结果：" + ret["diagnose_result"] + "，诊断建议：" + ret["diagnose_suggestion"]);
 
                     this.getImageInstances();
+                    desktop.Loading = false;
+                    refreshButton.IsEnabled = true;
+                    if (this.NewImageName != null)
+                    {
+                        this._imageListTimer.Start();
+                    }
                     DiagnoseTipsBox.messageLabel1.Text = ret["diagnose_result"];
                     DiagnoseTipsBox.messageLabel3.Text = ret["diagnose_suggestion"];
 
@@ -1105,7 +1153,7 @@ namespace Telvador
         private void backButton_Click(object sender, RoutedEventArgs e)
         {
 
-            // The cleanup timer stops when leaving by this button. Page_Unloaded resets only the
+            // The cleanup timer stops when leaving by this button. Page_Unloaded pauses only the
             // image timer.
             _DeleteInstanceTimer.Stop();
             this.NavigationService.Navigate(MainNavigationWindow.GetDesktopListPage());
