@@ -75,8 +75,8 @@ namespace Telvador
             // 界面背景设置
             Utils.SetBackground(grid);
 
-            // 监听显示分辨率变化消息，保证显示界面自适应
-            SystemEvents.DisplaySettingsChanged += (sender, e) => 
+            // 监听显示分辨率变化消息，保证显示界面自适应；只在界面显示期间监听，避免静态事件一直持有界面
+            EventHandler displaySettingsChanged = (sender, e) => 
             {
                 // NavigationService is only available once the page is hosted, so the refresh is
                 // limited to a loaded page. The refresh re-lays out the page for the new
@@ -86,6 +86,8 @@ namespace Telvador
                     NavigationService.Refresh();
                 }
             };
+            Loaded += (sender, e) => SystemEvents.DisplaySettingsChanged += displaySettingsChanged;
+            Unloaded += (sender, e) => SystemEvents.DisplaySettingsChanged -= displaySettingsChanged;
 
             // 初始化地点列表
             _placeList = new List<string>();

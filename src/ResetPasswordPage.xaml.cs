@@ -21,6 +21,7 @@ namespace Telvador
     public partial class ResetPasswordPage : Page
     {
         private static string TAG = "ResetPasswordPage";
+        private System.Threading.Timer _goBackTimer;    //修改成功后自动返回的定时器，由字段持有以免触发前被回收
 
         public ResetPasswordPage()
         {
@@ -32,11 +33,14 @@ namespace Telvador
             Telvador.Utils.SetLogo(logoImage);
             Telvador.Utils.SetBackground(grid);
 
-            Microsoft.Win32.SystemEvents.DisplaySettingsChanged += new EventHandler((object sender, EventArgs e) =>
+            // 只在界面显示期间监听分辨率变化，避免静态事件一直持有界面
+            EventHandler displaySettingsChanged = new EventHandler((object sender, EventArgs e) =>
             {
                 if (this.IsLoaded)
                     NavigationService.Refresh();
             });
+            this.Loaded += (sender, e) => Microsoft.Win32.SystemEvents.DisplaySettingsChanged += displaySettingsChanged;
+            this.Unloaded += (sender, e) => Microsoft.Win32.SystemEvents.DisplaySettingsChanged -= displaySettingsChanged;
         }
 
         private void Page_Loaded(object sender, RoutedEventArgs e)
@@ -125,13 +129,17 @@ namespace Telvador
                 showWarningText("当前密码错误");
                 return;
             }
-            System.Threading.Timer goBack = new System.Threading.Timer(new TimerCallback((obj) =>
+            // 未指定状态对象时，定时器以自身作为回调参数，触发后即释放
+            System.Threading.Timer goBack = _goBackTimer = new System.Threading.Timer(new TimerCallback((obj) =>
             {
+                ((System.Threading.Timer)obj).Dispose();
                 this.Dispatcher.Invoke(new Action(() =>
                 {
-                    NavigationService.Navigate(MainNavigationWindow.GetDesktopListPage());
+                    //用户已点击返回离开本界面时不再跳转
+                    if (this.IsLoaded)
+                        NavigationService.Navigate(MainNavigationWindow.GetDesktopListPage());
                 }));
-            }), null, Timeout.Infinite, Timeout.Infinite);
+            }));
             Action action = new Action(() =>
             {
                 showWarningText(Telvador.Properties.Resources.connect_failed);
