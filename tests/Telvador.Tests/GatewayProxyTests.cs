@@ -72,13 +72,10 @@ namespace Telvador.Tests
             });
         }
 
-        private static void assertClosed(int proxyPort)
+        private static void assertClosed(TcpClient rdp)
         {
-            using (TcpClient rdp = new TcpClient("127.0.0.1", proxyPort))
-            {
-                rdp.GetStream().ReadTimeout = 10000;
-                Assert.Equal(0, rdp.GetStream().Read(new byte[16], 0, 16));
-            }
+            rdp.GetStream().ReadTimeout = 10000;
+            Assert.Equal(0, rdp.GetStream().Read(new byte[16], 0, 16));
         }
 
         [Fact]
@@ -89,7 +86,10 @@ namespace Telvador.Tests
             proxy.Start();
 
             // The gateway refuses the connection.
-            assertClosed(proxy.ClientPort);
+            using (TcpClient rdp = new TcpClient("127.0.0.1", proxy.ClientPort))
+            {
+                assertClosed(rdp);
+            }
 
             TcpListener gateway = new TcpListener(IPAddress.Loopback, gatewayPort);
             gateway.Start();
@@ -102,8 +102,7 @@ namespace Telvador.Tests
                     Assert.Equal("10.0.0.6:3389", Loopback.Read(toGateway.GetStream(), "10.0.0.6:3389".Length));
                     toGateway.LingerState = new LingerOption(true, 0);
                     toGateway.Close();
-                    rdp.GetStream().ReadTimeout = 10000;
-                    Assert.Equal(0, rdp.GetStream().Read(new byte[16], 0, 16));
+                    assertClosed(rdp);
                 }
 
                 using (TcpClient rdp = new TcpClient("127.0.0.1", proxy.ClientPort))
