@@ -131,7 +131,7 @@ namespace Telvador
             Desktop desktop = ((ListViewItem)sender).DataContext as Desktop;
             if (desktop.DesktopType == DesktopType.FREE && desktop.Status == "notbuilt")
             {
-                Action getFreeDesktopFailureActoin = () =>
+                Action getFreeDesktopFailureAction = () =>
                 {
                     showWarningText("获取自由桌面失败");
                 };
@@ -192,10 +192,10 @@ namespace Telvador
                                 }
                                 else
                                 {
-                                    getFreeDesktopFailureActoin();
+                                    getFreeDesktopFailureAction();
                                 }
                             }));
-                        }), getFreeDesktopFailureActoin);
+                        }), getFreeDesktopFailureAction);
                     }
                     return;
                 }
@@ -232,10 +232,10 @@ namespace Telvador
                         }
                         else
                         {
-                            getFreeDesktopFailureActoin();
+                            getFreeDesktopFailureAction();
                         }
                     }));
-                }), getFreeDesktopFailureActoin);
+                }), getFreeDesktopFailureAction);
                 return;
             }
 
@@ -251,7 +251,7 @@ namespace Telvador
             Desktop desktop = ((Button)sender).DataContext as Desktop;
             if (desktop.DesktopType == DesktopType.FREE && desktop.Status == "notbuilt")
             {
-                Action getFreeDesktopFailureActoin = () =>
+                Action getFreeDesktopFailureAction = () =>
                 {
                     showWarningText("获取自由桌面失败");
                 };
@@ -303,10 +303,10 @@ namespace Telvador
                                 }
                                 else
                                 {
-                                    getFreeDesktopFailureActoin();
+                                    getFreeDesktopFailureAction();
                                 }
                             }));
-                        }), getFreeDesktopFailureActoin);
+                        }), getFreeDesktopFailureAction);
                     }
                     return;
                 }
@@ -343,10 +343,10 @@ namespace Telvador
                         }
                         else
                         {
-                            getFreeDesktopFailureActoin();
+                            getFreeDesktopFailureAction();
                         }
                     }));
-                }), getFreeDesktopFailureActoin);
+                }), getFreeDesktopFailureAction);
                 return;
             }
             desktopConnect(desktop);
@@ -385,11 +385,11 @@ namespace Telvador
                 {
                     if (desk.IsSpiceConnected || desk.IsMstscConnected)
                     {
-                        showWarningText("桌面" + getDesktopNanmeInfo(desk.Name) + "已经连接，请断开后再试");
+                        showWarningText("桌面" + getDesktopNameInfo(desk.Name) + "已经连接，请断开后再试");
                     }
                     else
                     {
-                        showWarningText("桌面" + getDesktopNanmeInfo(desk.Name) + "正在连接，请耐心等待");
+                        showWarningText("桌面" + getDesktopNameInfo(desk.Name) + "正在连接，请耐心等待");
                     }
                     return;
                 }
@@ -458,7 +458,7 @@ namespace Telvador
                     {
                         desktop.Loading = false;
                         _refreshTimer.Start();
-                        showWarningText("重启桌面" + getDesktopNanmeInfo(desktop.Name) + "失败, 请稍后重试");
+                        showWarningText("重启桌面" + getDesktopNameInfo(desktop.Name) + "失败, 请稍后重试");
                         LogWriter.WriteLog(Level.WARN, "重启失败" + desktop.Ip);
                         refreshButton.IsEnabled = true;
                     }
@@ -843,7 +843,7 @@ namespace Telvador
                 currentDesktop.Loading = false;
                 currentDesktop.Timer.Dispose();
                 refreshButton.IsEnabled = true;
-                showWarningText("启动桌面" + getDesktopNanmeInfo(currentDesktop.Name) + "失败, 请稍后重试.");
+                showWarningText("启动桌面" + getDesktopNameInfo(currentDesktop.Name) + "失败, 请稍后重试.");
             };
             HttpWorker.GetWorker().GetDesktops(delegate(IAsyncResult result)
             {
@@ -864,7 +864,7 @@ namespace Telvador
                                 {
                                     LogWriter.WriteLog(Level.INFO, "启动桌面成功" + currentDesktop.Ip);
                                     _refreshTimer.Start();
-                                    showInfoText("启动桌面 " + getDesktopNanmeInfo(currentDesktop.Name) + "成功");
+                                    showInfoText("启动桌面 " + getDesktopNameInfo(currentDesktop.Name) + "成功");
                                     currentDesktop.Loading = false;
                                     currentDesktop.Status = "active";
                                     currentDesktop.Timer.Dispose();
@@ -951,7 +951,7 @@ namespace Telvador
         private void reconnectSpice(object obj, ReconnectSpiceEventArgs e)
         {
             Desktop desktop = obj as Desktop;
-            showWarningText("桌面" + getDesktopNanmeInfo(desktop.Name) + "断开连接,正在尝试重连");
+            showWarningText("桌面" + getDesktopNameInfo(desktop.Name) + "断开连接,正在尝试重连");
             _reconnectDesktop = desktop;
             getDesktops();
         }
@@ -988,7 +988,7 @@ namespace Telvador
         /// Long names are cut for messages. A 35-character name shows its first 30 characters plus
         /// "...". Names of exactly 30 characters also get the suffix.
         /// </summary>
-        private string getDesktopNanmeInfo(string name)
+        private string getDesktopNameInfo(string name)
         {
             if (name.Length >= 30)
             {
@@ -1087,7 +1087,7 @@ namespace Telvador
             LogWriter.WriteLog(Level.INFO, "点击唤醒按钮" + desktop.Ip);
             _refreshTimer.Stop();
             refreshButton.IsEnabled = false;
-            Action failureActoin = () =>
+            Action failureAction = () =>
             {
                 desktop.Loading = false;
                 _refreshTimer.Start();
@@ -1115,21 +1115,21 @@ namespace Telvador
                         // user. Only the log records the refused request.
                         if (((string)hrp.Data["vm_status"]).ToLower() == "active")
                         {
-                            showInfoText("唤醒桌面" + getDesktopNanmeInfo(desktop.Name) + "成功");
+                            showInfoText("唤醒桌面" + getDesktopNameInfo(desktop.Name) + "成功");
                             LogWriter.WriteLog(Level.WARN, "唤醒失败" + desktop.Ip + ",桌面状态已是active");
                         }
                         else
                         {
-                            showWarningText("唤醒桌面" + getDesktopNanmeInfo(desktop.Name) + "失败, 请稍后重试");
+                            showWarningText("唤醒桌面" + getDesktopNameInfo(desktop.Name) + "失败, 请稍后重试");
                             LogWriter.WriteLog(Level.WARN, "唤醒失败" + desktop.Ip);
                         }
                     }
                     else
                     {
-                        failureActoin.Invoke();
+                        failureAction.Invoke();
                     }
                 }));
-            }, failureActoin);
+            }, failureAction);
         }
 
         private void ImageManageButton_Click(object sender, RoutedEventArgs e)
