@@ -136,19 +136,19 @@ namespace Telvador
                     showWarningText("获取自由桌面失败");
                 };
                 //enter freedesktop directly when exit freedesktop
-                bool isFreeDesktopExited = false;
+                bool freeDesktopExists = false;
                 // This looks for a free desktop the user already holds. Getting a new one goes
                 // through the ExitFreeDesktop confirmation first.
                 foreach (var item in _desktopList)
                 {
                     if (item.DesktopType == DesktopType.FREE && item.Status != "notbuilt")
                     {
-                        isFreeDesktopExited = true;
+                        freeDesktopExists = true;
                         break;
                     }
                 }
 
-                if (isFreeDesktopExited)
+                if (freeDesktopExists)
                 {
                     ExitFreeDesktop exitFreeDesktopWindow = new ExitFreeDesktop();
                     bool? hasSelected = exitFreeDesktopWindow.ShowDialog();
@@ -256,18 +256,18 @@ namespace Telvador
                     showWarningText("获取自由桌面失败");
                 };
 
-                bool isFreeDesktopExited = false;
+                bool freeDesktopExists = false;
                 foreach (var item in _desktopList)
                 {
                     if (item.DesktopType == DesktopType.FREE && item.Status != "notbuilt")
                     {
-                        isFreeDesktopExited = true;
+                        freeDesktopExists = true;
                         break;
                     }
                 }
 
                 //enter freedesktop directly when exit freedesktop
-                if (isFreeDesktopExited)
+                if (freeDesktopExists)
                 {
                     ExitFreeDesktop exitFreeDesktopWindow = new ExitFreeDesktop();
                     bool? hasSelected = exitFreeDesktopWindow.ShowDialog();
@@ -370,8 +370,8 @@ namespace Telvador
 
             // This catches a SPICE client process started outside this page, for example one left
             // over from an earlier session.
-            Process[] name = Process.GetProcessesByName("TelvadorSpiceClient");
-            if (MstscRdp.RuningProcesses.Count > 0 || name.Length > 0)
+            Process[] spiceClientProcesses = Process.GetProcessesByName("TelvadorSpiceClient");
+            if (MstscRdp.RuningProcesses.Count > 0 || spiceClientProcesses.Length > 0)
             {
                 showWarningText("存在其他桌面正在连接，请断开后再试");
                 return;
@@ -832,9 +832,9 @@ namespace Telvador
         /// comes after 15 s, then one every 5 s. With more than 10 misses allowed, it gives up at
         /// about 15 + 10 * 5 = 65 s, or at once on a non-OK response.
         /// </summary>
-        private void detectDesktopActive(Object obj)
+        private void detectDesktopActive(Object state)
         {
-            Desktop currentDesktop = obj as Desktop;
+            Desktop currentDesktop = state as Desktop;
             Action failureAction = () =>
             {
                 LogWriter.WriteLog(Level.INFO, "启动桌面失败" + currentDesktop.Ip);
@@ -948,9 +948,9 @@ namespace Telvador
         /// <summary>
         /// The refresh this triggers finds the desktop by Id and connects it again.
         /// </summary>
-        private void reconnectSpice(object obj, ReconnectSpiceEventArgs e)
+        private void reconnectSpice(object sender, ReconnectSpiceEventArgs e)
         {
-            Desktop desktop = obj as Desktop;
+            Desktop desktop = sender as Desktop;
             showWarningText("桌面" + getDesktopNameInfo(desktop.Name) + "断开连接,正在尝试重连");
             _reconnectDesktop = desktop;
             getDesktops();
