@@ -506,7 +506,7 @@ namespace Telvador
                         diagnoseTipsBox.messageLabel1.Text = classify_result["diagnose_result"];
                         diagnoseTipsBox.messageLabel3.Text = classify_result["diagnose_suggestion"];
 
-                        bool? hasSelected = diagnoseTipsBox.ShowDialog();
+                        diagnoseTipsBox.ShowDialog();
 
                     }
                     else
