@@ -297,7 +297,7 @@ namespace Telvador
             createImageButton.IsEnabled = false;
             string role = HttpWorker.GetWorker().User.Role;
 
-            Action failureComdition = () =>
+            Action failureCondition = () =>
             {
                 LogWriter.WriteLog(Level.INFO, "获取镜像数失败" + HttpWorker.GetWorker().User.Username);
                 createImageButton.IsEnabled = true;
@@ -330,7 +330,7 @@ namespace Telvador
                     }
 
                 }
-            })),failureComdition);            
+            })),failureCondition);            
         }
 
         //双击镜像列表，创建镜像实例
@@ -667,7 +667,7 @@ namespace Telvador
             Desktop desktop = (sender as Button).DataContext as Desktop;
             LogWriter.WriteLog(Level.INFO, "点击启动按钮" + desktop.Ip);
 
-            Action failureActoin = () =>
+            Action failureAction = () =>
             {
                 LogWriter.WriteLog(Level.ERROR, "启动失败" + desktop.Ip);
 
@@ -712,9 +712,9 @@ namespace Telvador
                 }
                 else
                 {
-                    failureActoin();
+                    failureAction();
                 }
-            })), failureActoin);
+            })), failureAction);
         }
 
 
