@@ -321,9 +321,8 @@ namespace Telvador
 
                     // The dialog is modal, so the success message and refresh run only after it
                     // closes with true.
-                    bool? result1 = this.showCreateImageBox();
-                    bool flag = true;
-                    if (result1 == flag)
+                    bool? dialogResult = this.showCreateImageBox();
+                    if (dialogResult == true)
                     {
                         showInfoText("正在创建镜像实例" + this.NewInstanceName + "，创建成功之后请手动连接！");
                         this.getImageInstances();
@@ -937,9 +936,8 @@ namespace Telvador
                     DiagnoseTipsBox.messageLabel1.Text = ret["diagnose_result"];
                     DiagnoseTipsBox.messageLabel3.Text = ret["diagnose_suggestion"];
 
-                    var result1 = DiagnoseTipsBox.ShowDialog();
-                    bool flag = false;
-                    if (result1 == flag)
+                    var dialogResult = DiagnoseTipsBox.ShowDialog();
+                    if (dialogResult == false)
                     {
                         return;
                     }
@@ -976,9 +974,8 @@ namespace Telvador
                     DiagnoseTipsBox.messageLabel1.Text = ret["diagnose_result"];
                     DiagnoseTipsBox.messageLabel3.Text = ret["diagnose_suggestion"];
 
-                    var result1 = DiagnoseTipsBox.ShowDialog();
-                    bool flag = false;
-                    if (result1 == flag)
+                    var dialogResult = DiagnoseTipsBox.ShowDialog();
+                    if (dialogResult == false)
                     {
                         return;
                     }
