@@ -280,8 +280,8 @@ namespace Telvador
                 }
                 if (param.Data.ContainsKey("gateway_list"))
                 {
-                    ArrayList list_new = (ArrayList)param.Data["gateway_list"];
-                    _gatewayList.AddRange(Gateway.GetGatewayList(list_new));
+                    ArrayList gatewayList = (ArrayList)param.Data["gateway_list"];
+                    _gatewayList.AddRange(Gateway.GetGatewayList(gatewayList));
 
                 }
             })), () =>
@@ -917,7 +917,7 @@ namespace Telvador
                 HttpResponseParam param = HttpWorker.GetResponseParam(result);
                 if (param.Status.Contains("success"))
                 {
-                    DiagnoseTipsBox DiagnoseTipsBox = new DiagnoseTipsBox(this);
+                    DiagnoseTipsBox diagnoseTipsBox = new DiagnoseTipsBox(this);
                     // These keys are read without checks, so a reply missing them throws inside
                     // the callback.
                     var origin_desktop_state = (string)param.Data["origin_state"];
@@ -933,10 +933,10 @@ namespace Telvador
                     {
                         this._imageListTimer.Start();
                     }
-                    DiagnoseTipsBox.messageLabel1.Text = ret["diagnose_result"];
-                    DiagnoseTipsBox.messageLabel3.Text = ret["diagnose_suggestion"];
+                    diagnoseTipsBox.messageLabel1.Text = ret["diagnose_result"];
+                    diagnoseTipsBox.messageLabel3.Text = ret["diagnose_suggestion"];
 
-                    var dialogResult = DiagnoseTipsBox.ShowDialog();
+                    var dialogResult = diagnoseTipsBox.ShowDialog();
                     if (dialogResult == false)
                     {
                         return;
@@ -957,7 +957,7 @@ namespace Telvador
                 }
                 else
                 {
-                    DiagnoseTipsBox DiagnoseTipsBox = new DiagnoseTipsBox(this);
+                    DiagnoseTipsBox diagnoseTipsBox = new DiagnoseTipsBox(this);
                     var origin_desktop_state = (string)param.Data["origin_state"];
                     var desktop_state = (string)param.Data["desktop_state"];
                     var info = (string)param.Data["info"];
@@ -971,10 +971,10 @@ namespace Telvador
                     {
                         this._imageListTimer.Start();
                     }
-                    DiagnoseTipsBox.messageLabel1.Text = ret["diagnose_result"];
-                    DiagnoseTipsBox.messageLabel3.Text = ret["diagnose_suggestion"];
+                    diagnoseTipsBox.messageLabel1.Text = ret["diagnose_result"];
+                    diagnoseTipsBox.messageLabel3.Text = ret["diagnose_suggestion"];
 
-                    var dialogResult = DiagnoseTipsBox.ShowDialog();
+                    var dialogResult = diagnoseTipsBox.ShowDialog();
                     if (dialogResult == false)
                     {
                         return;
