@@ -69,7 +69,7 @@ namespace Telvador
             nameTextBox.Focus();
         }
 
-        public void SetImageDict(List<Image> images)
+        public void SetImageList(List<Image> images)
         {
             _imageList = images ?? new List<Image>();
         }

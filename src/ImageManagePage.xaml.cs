@@ -350,7 +350,7 @@ namespace Telvador
         private bool? showCreateImageBox(string imageId = null)
         {
             CreateImageBox dialog = new CreateImageBox();
-            dialog.SetImageDict(_imageList.ToList());
+            dialog.SetImageList(_imageList.ToList());
             dialog.FlavorDict = _flavorDict;
             dialog.NetworkDict = _networkDict;
             // This is an independent copy of the flavor map, so the dialog can change FlavorDict
