@@ -250,8 +250,8 @@ namespace Telvador
                         }
                         else
                         {
-                            string DllDirectory = System.AppDomain.CurrentDomain.BaseDirectory;
-                            img = Path.Combine(DllDirectory, "images\\default_app.ico");
+                            string baseDirectory = System.AppDomain.CurrentDomain.BaseDirectory;
+                            img = Path.Combine(baseDirectory, "images\\default_app.ico");
                         }
                         ImageBrush ib = new ImageBrush();
                         BitmapImage bitmap = new BitmapImage(new Uri(img, UriKind.RelativeOrAbsolute));
@@ -412,12 +412,12 @@ namespace Telvador
 
             // The network report runs on its own thread so the HTTP gathering never blocks the UI
             // thread. It is sent only when ConfigUtil.IsCheckNetwork is set.
-            Thread _workThread = new Thread(new ThreadStart(delegate () {
+            Thread reportThread = new Thread(new ThreadStart(delegate () {
                 //上传可疑断线网络环境日志
                 if(ConfigUtil.IsCheckNetwork)
                 NetworkManager.GetManager().GatherAndPostNetworkInfo(e.IP, e.DisconnectReason);
             }));
-            _workThread.Start();
+            reportThread.Start();
 
             _reconnectCount++;
 
@@ -432,7 +432,7 @@ namespace Telvador
                 return;
             }
 
-            Action failureActoin = delegate () {
+            Action failureAction = delegate () {
                 LogWriter.WriteLog(Level.ERROR, "获取重连桌面状态失败");
             };
 
@@ -453,10 +453,10 @@ namespace Telvador
                         // closes. _reconnectBox is kept so that connected can close it if the
                         // session comes back first.
                         _reconnectBox = new ReconnectBox(_reconnectCount, e.DisconnectReason);
-                        bool? result2 = _reconnectBox.ShowDialog();//倒数
+                        bool? dialogResult = _reconnectBox.ShowDialog();//倒数
                         // The page reconnects only when the box returned true and the session is
                         // still down, so a reconnect is never started on a live connection.
-                        if (result2 == true && _desktop.IsRdpConnected() == false)
+                        if (dialogResult == true && _desktop.IsRdpConnected() == false)
                         {
                             LogWriter.WriteLog(Level.INFO, "第" + _reconnectCount + "次重连正式开始");
                             //ocx 方式重连
@@ -480,10 +480,10 @@ namespace Telvador
                         NavigationService.Navigate(BackPage);
                     }
                     else{
-                        failureActoin.Invoke();
+                        failureAction.Invoke();
                     }
                 }), null);
-            }, failureActoin);
+            }, failureAction);
         }
 
         /// <summary>
@@ -551,9 +551,9 @@ namespace Telvador
         {
             GenerateImageBox newBox = new GenerateImageBox(_desktop.Id, _desktop.Name);
             newBox.ImageManagePage = BackPage as ImageManagePage;
-            bool? result2 = newBox.ShowDialog();
+            bool? result = newBox.ShowDialog();
             // The page returns to BackPage only when the user confirms creating the template.
-            if (result2 == true)
+            if (result == true)
             {
                 NavigationService.Navigate(BackPage);
             }
@@ -663,26 +663,26 @@ namespace Telvador
             //检查是否存在该进程
             for (int i = 0; i < processes.Length; i++)
             {
-                var temp = processes[i];
-                allNames += Convert.ToString(temp.Id) + " : " + temp.ProcessName + "\r\n";
+                var runningProcess = processes[i];
+                allNames += Convert.ToString(runningProcess.Id) + " : " + runningProcess.ProcessName + "\r\n";
                 // The running process is matched by process name against the tooltip, which is the
                 // INI section name. The window title cannot be used for this match.
-                if (temp.ProcessName.Equals(name))
-                {  //hWnd为temp.MainWindowHandle;
-                    IntPtr t = temp.MainWindowHandle;
+                if (runningProcess.ProcessName.Equals(name))
+                {  //hWnd为runningProcess.MainWindowHandle;
+                    IntPtr hWnd = runningProcess.MainWindowHandle;
                     //如果程序最小化到托盘，是没有窗口句柄的，用FindWindow根据窗口Title找句柄  
-                    if (t == IntPtr.Zero)
+                    if (hWnd == IntPtr.Zero)
                     {
                         // A program minimized to the tray has no main window handle, so its window
                         // is looked up by a title equal to the name.
-                        t = FindWindow(null, name);
+                        hWnd = FindWindow(null, name);
                     }
                     //将窗口从最小化还原并激活
-                    ShowWindow(t, SW_NORMAL);
-                    SendMessage(t /* 窗体句柄 */, WM_SYSCOMMAND /* 消息标志 */, SC_RESTORE /* 还原 */, 0 /* 消息参数 */);
-                    SetForegroundWindow(t);
+                    ShowWindow(hWnd, SW_NORMAL);
+                    SendMessage(hWnd /* 窗体句柄 */, WM_SYSCOMMAND /* 消息标志 */, SC_RESTORE /* 还原 */, 0 /* 消息参数 */);
+                    SetForegroundWindow(hWnd);
                     // The id of the matched process is cached for the next click.
-                    button.TabIndex = temp.Id;
+                    button.TabIndex = runningProcess.Id;
                     button.IsEnabled = true;
                     return;
                 }
@@ -714,10 +714,10 @@ namespace Telvador
                         throw new Exception("pid [" + pid + "] is not for:" + name);
                     }
 
-                    IntPtr t = process.MainWindowHandle;
-                    ShowWindow(t, SW_NORMAL);
-                    SetForegroundWindow(t);
-                    SendMessage(t/* 窗体句柄 */, WM_SYSCOMMAND /* 消息标志 */, SC_RESTORE /* 还原 */, 0 /* 消息参数 */);
+                    IntPtr hWnd = process.MainWindowHandle;
+                    ShowWindow(hWnd, SW_NORMAL);
+                    SetForegroundWindow(hWnd);
+                    SendMessage(hWnd/* 窗体句柄 */, WM_SYSCOMMAND /* 消息标志 */, SC_RESTORE /* 还原 */, 0 /* 消息参数 */);
                 }
                 catch
                 {//不存在该进程，则重新启动
@@ -792,14 +792,14 @@ namespace Telvador
             Process proc = new Process();
             // "app.exe|-a|-b" gives FileName "app.exe" and Arguments "-a -b". A path with no '|'
             // is used whole as the file name.
-            string[] strArray = path.Split('|');//用“|”分割字符串
-            if (strArray.Length > 1)//对分割后的字符数组处理
+            string[] parts = path.Split('|');//用“|”分割字符串
+            if (parts.Length > 1)//对分割后的字符数组处理
             {
-                proc.StartInfo.FileName = strArray[0];//字符数组的第一个值存入FileName
-                string arguments = strArray[1];
-                for (int i = 2; i < strArray.Length; i++)
+                proc.StartInfo.FileName = parts[0];//字符数组的第一个值存入FileName
+                string arguments = parts[1];
+                for (int i = 2; i < parts.Length; i++)
                 {
-                    arguments = arguments + " " + strArray[i];
+                    arguments = arguments + " " + parts[i];
                 }
                 proc.StartInfo.Arguments = arguments; //从上而下的字符数组依次存入Arguments（参数）
             }
