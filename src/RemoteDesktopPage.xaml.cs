@@ -655,7 +655,7 @@ namespace Telvador
             string name = button.ToolTip.ToString();
             // TabIndex holds the cached process id of the launched program, and 0 means none is
             // known.
-            int pid = int.Parse(button.TabIndex.ToString());
+            int pid = button.TabIndex;
             string allNames = "";
 
             Process[] processes = Process.GetProcesses();
