@@ -113,15 +113,15 @@ namespace Telvador
                 rdpClient.AdvancedSettings8.NetworkConnectionType = 2;
                 //USB 设备共享的特殊处理
                 //这里使用注册表来判断是否安装了USB驱动,如果有就使用AddIn USB Redirect  RDP Edition 来激活USB设备的共享
-                RegistryKey RKLM = Registry.CurrentUser;
-                RegistryKey regkeyUsbDriverFlag = RKLM.OpenSubKey(@"Software\Microsoft\Terminal Server Client\Default\AddIns\USB Redirector RDP Edition", false);
+                RegistryKey currentUserKey = Registry.CurrentUser;
+                RegistryKey regkeyUsbDriverFlag = currentUserKey.OpenSubKey(@"Software\Microsoft\Terminal Server Client\Default\AddIns\USB Redirector RDP Edition", false);
                 string addIns = "";
                 if (regkeyUsbDriverFlag != null)
                 {
                     addIns = regkeyUsbDriverFlag.GetValue("Name", "").ToString();
                     regkeyUsbDriverFlag.Close();
                 }
-                RegistryKey regkeyPluginDlls = RKLM.OpenSubKey(@"Software\Microsoft\Terminal Server Client\Default\AddIns\TsClientPlgn", false);
+                RegistryKey regkeyPluginDlls = currentUserKey.OpenSubKey(@"Software\Microsoft\Terminal Server Client\Default\AddIns\TsClientPlgn", false);
                 if (regkeyPluginDlls != null)
                 {
                     if (addIns.Length > 0)
