@@ -360,7 +360,7 @@ namespace Telvador
             else
             {
                 Utils.SetQuitAndMinimizeButtonVisibility(quitButton, minimizeButton);
-                Utils.SetShutdownButtonVisibility(ShutdownButton);
+                Utils.SetShutdownButtonVisibility(shutdownButton);
             }
         }
 
