@@ -664,13 +664,13 @@ namespace Telvador {
                     }
                     ArrayList connectionInfoList = (ArrayList)dic["connection_info"];
                     // When several entries share a type, the last one listed wins.
-                    foreach (Dictionary<string, object> connecitonInfo in connectionInfoList) {
-                        string connType = ((string)connecitonInfo["type"]).ToLower();
+                    foreach (Dictionary<string, object> connectionInfo in connectionInfoList) {
+                        string connType = ((string)connectionInfo["type"]).ToLower();
                         if (connType == "rdp") {
-                            ip = (string)connecitonInfo["ip"];
+                            ip = (string)connectionInfo["ip"];
                         }
                         else if (connType == "spice" || connType == "vray") {
-                            consoleUrl = (string)connecitonInfo["console_url"];
+                            consoleUrl = (string)connectionInfo["console_url"];
                         }
                     }
                     bool enableUSB = true, enableClipboard = true, enableAudio = true;
