@@ -622,13 +622,13 @@ namespace Telvador {
                     bool isExisted = false;
                     int imageSchemeId = (int)dic["image_scheme_id"];
                     for (int j = 0; j < desktopListData.Count; j++) {
-                        Dictionary<string, object> dic2 = (Dictionary<string, object>)desktopListData[j];
+                        Dictionary<string, object> otherDic = (Dictionary<string, object>)desktopListData[j];
                         // Other scheme entries are skipped so a scheme never counts as its own
                         // instance.
-                        if (dic2.ContainsKey("image_scheme_name")) {
+                        if (otherDic.ContainsKey("image_scheme_name")) {
                             continue;
                         }
-                        if (dic2.ContainsKey("image_scheme_id") && imageSchemeId == (int)dic2["image_scheme_id"]) {
+                        if (otherDic.ContainsKey("image_scheme_id") && imageSchemeId == (int)otherDic["image_scheme_id"]) {
                             isExisted = true;
                             break;
                         }
