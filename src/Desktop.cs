@@ -348,9 +348,9 @@ namespace Telvador {
             var spiceConnection = new SpiceConnection("127.0.0.1", _webSocketProxy.ClientPort, Id, Name, Password);
             spiceConnection.OnReadStandardError += onSpiceOutput;
             spiceConnection.OnProcessExited += onSpiceExit;
-            int result = (int)spiceConnection.Connect();
+            SpiceStatus result = spiceConnection.Connect();
             // A non-zero result from Connect is treated as failure to start the viewer.
-            if (result != 0) {
+            if (result != SpiceStatus.SUCCESS) {
                 Application.Current.Dispatcher.Invoke(() => {
                     if (_webSocketProxy != null) {
                         _webSocketProxy.CloseProxy();
