@@ -31,9 +31,9 @@ namespace Telvador
             return terminalList;
         }
 
-        public static void updateTerminalState(string Status)
+        public static void updateTerminalState(string status)
         {
-            HttpWorker.GetWorker().TerminalVerify(ConfigUtil.MAC, Status, result =>
+            HttpWorker.GetWorker().TerminalVerify(ConfigUtil.MAC, status, result =>
             {
                 System.Windows.Application.Current.Dispatcher.Invoke(new Action(() =>
                 {
@@ -59,7 +59,7 @@ namespace Telvador
                                     LogWriter.WriteLog(Log.Level.INFO, "更新终端状态成功，终端锁定");
                                 }
                             }
-                            LogWriter.WriteLog(Log.Level.DEBUG, "定时更新终端状态，系统状态:" + system_state + ",当前状态:" + Status);
+                            LogWriter.WriteLog(Log.Level.DEBUG, "定时更新终端状态，系统状态:" + system_state + ",当前状态:" + status);
                         }
                     }
                 }));
