@@ -24,7 +24,7 @@ namespace Telvador
         private static int _color;
         private static int _vmPort;
         private static bool _autoRedirectUSB;
-        private static bool _multiMontor;
+        private static bool _multiMonitor;
         private static int _loginTab;
         private static bool _keepAccount;
         private static bool _isXP;
@@ -280,13 +280,13 @@ namespace Telvador
 
         public static bool MultiMonitor
         {
-            get { return _multiMontor; }
+            get { return _multiMonitor; }
             set
             {
-                if (_multiMontor != value)
+                if (_multiMonitor != value)
                 {
-                    _multiMontor = value;
-                    ConfManager.GetManager().SetConfigItem(KEY_MULTI_MONITOR, _multiMontor.ToString());
+                    _multiMonitor = value;
+                    ConfManager.GetManager().SetConfigItem(KEY_MULTI_MONITOR, _multiMonitor.ToString());
                 }
             }
         }
@@ -593,7 +593,7 @@ namespace Telvador
 
             _vmPort = Utils.ParseStringToInt(config.GetConfigItem(KEY_VM_PORT), 0, 65535, 3389);
             _autoRedirectUSB = Utils.ParseStringToBool(config.GetConfigItem(KEY_AUTO_REDIRECT_USB), false);
-            _multiMontor = Utils.ParseStringToBool(config.GetConfigItem(KEY_MULTI_MONITOR), true);
+            _multiMonitor = Utils.ParseStringToBool(config.GetConfigItem(KEY_MULTI_MONITOR), true);
 
             _terminalStatus = config.GetConfigItem(KEY_TERMINAL_STATUS);
             _terminalStatusCheckInterval = Utils.ParseStringToInt(config.GetConfigItem(KEY_TERMINAL_STATUS_CHECK_INTERVAL), 10 * 1000, 10 * 1000 * 60 * 1000, 60 * 1000);
