@@ -130,9 +130,9 @@ namespace Telvador
                 return;
             }
             // 未指定状态对象时，定时器以自身作为回调参数，触发后即释放
-            System.Threading.Timer goBack = _goBackTimer = new System.Threading.Timer(new TimerCallback((obj) =>
+            System.Threading.Timer goBack = _goBackTimer = new System.Threading.Timer(new TimerCallback((state) =>
             {
-                ((System.Threading.Timer)obj).Dispose();
+                ((System.Threading.Timer)state).Dispose();
                 this.Dispatcher.Invoke(new Action(() =>
                 {
                     //用户已点击返回离开本界面时不再跳转
@@ -140,7 +140,7 @@ namespace Telvador
                         NavigationService.Navigate(MainNavigationWindow.GetDesktopListPage());
                 }));
             }));
-            Action action = new Action(() =>
+            Action failureAction = new Action(() =>
             {
                 showWarningText(Telvador.Properties.Resources.connect_failed);
             });
@@ -177,7 +177,7 @@ namespace Telvador
                         showWarningText("密码修改失败,请稍后再试");
                     }
                 }));
-            }, action);
+            }, failureAction);
         }
 
         private void minimizeButton_Click(object sender, RoutedEventArgs e)
