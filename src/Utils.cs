@@ -195,14 +195,14 @@ namespace Telvador
             titleLabel.Content = title;
         }
 
-        public static void SetCopyright(TextBlock copyrigtTextBlock)
+        public static void SetCopyright(TextBlock copyrightTextBlock)
         {
             String copyright = ConfManager.GetManager().GetConfigItem("copyright");
             if (String.IsNullOrEmpty(copyright))
             {
                 copyright = Resources.copyright;
             }
-            copyrigtTextBlock.Text = copyright;
+            copyrightTextBlock.Text = copyright;
         }
 
         public static void SetBackground(Grid grid)
