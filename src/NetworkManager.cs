@@ -79,7 +79,7 @@ namespace Telvador
             // NetworkDisconnected and a reachable server raises nothing.
             _isAlive = true;
             _pingTimer = new Timer(ConfigUtil.PingInterval);
-            _pingTimer.Elapsed += pingTimers_Elapsed;
+            _pingTimer.Elapsed += pingTimer_Elapsed;
             _pingTimer.AutoReset = true;
             _pingTimer.Start();
         }
@@ -156,7 +156,7 @@ namespace Telvador
         /// This runs on a thread-pool thread because System.Timers.Timer raises Elapsed there. With
         /// AutoReset, a slow ping can let two ticks overlap.
         /// </summary>
-        private void pingTimers_Elapsed(object sender, ElapsedEventArgs e)
+        private void pingTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
             if (string.IsNullOrEmpty(ConfigUtil.Server)) {
                 return;
