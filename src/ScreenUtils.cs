@@ -37,10 +37,10 @@ namespace Telvador
 
         public static void InitDpiFactor(Window window)
         {
-            Matrix transformToDevice = PresentationSource.FromVisual(window).CompositionTarget.TransformFromDevice;
+            Matrix transformFromDevice = PresentationSource.FromVisual(window).CompositionTarget.TransformFromDevice;
 
-            dpiWidthFactor = transformToDevice.M11;
-            dpiHeightFactor = transformToDevice.M22;
+            dpiWidthFactor = transformFromDevice.M11;
+            dpiHeightFactor = transformFromDevice.M22;
         }
 
         public static double GetResolutionWidth()
