@@ -63,12 +63,12 @@ namespace Telvador
 
         public void Bind()
         {
-            Random rd = new Random();
+            Random random = new Random();
             for (int i = 0; i < 200; i++)
             {
                 try
                 {
-                    clientPort = rd.Next(PORT_RANGE_START, PORT_RANGE_END);
+                    clientPort = random.Next(PORT_RANGE_START, PORT_RANGE_END);
                     IPEndPoint localEndPoint = new IPEndPoint(IPAddress.Any, clientPort);
                     gatewayProxySocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                     gatewayProxySocket.Bind(localEndPoint);
@@ -123,7 +123,7 @@ namespace Telvador
         {
             while (true)
             {
-                bool result = true;
+                bool connected = true;
 
                 Socket fromSocket = null;
                 Socket rdGatewaySocket = null;
@@ -148,7 +148,7 @@ namespace Telvador
                     bool connectSuccess = connectResult.AsyncWaitHandle.WaitOne(10000, true);
                     if (!connectSuccess)
                     {
-                        result = false;
+                        connected = false;
                         LogWriter.WriteLog(Level.ERROR, "rdGatewaySocket connect timeout");
                         CloseSocket(fromSocket, true);
                         CloseSocket(rdGatewaySocket, true);
@@ -156,13 +156,13 @@ namespace Telvador
                 }
                 catch (Exception e)
                 {
-                    result = false;
+                    connected = false;
                     LogWriter.WriteLog(Level.ERROR, "rdGatwaySocket connect error: " + e.ToString());
                     CloseSocket(fromSocket, true);
                     CloseSocket(rdGatewaySocket, true);
                 }
 
-                if (result)
+                if (connected)
                 {
                     byte[] connectData = Encoding.ASCII.GetBytes(vmIP + ":" + vmPort);
                     try
