@@ -165,8 +165,8 @@ namespace Telvador
             {
                 // The order must match the SpicePreferredCompression enum values, since the cast
                 // is used as the index. AUTO is handled above and emits nothing.
-                string[] strArray = {"auto-glz","auto-lz", "quic","glz","lz","off"};
-                compression += strArray[(int)PreferredCompression];
+                string[] compressionNames = {"auto-glz","auto-lz", "quic","glz","lz","off"};
+                compression += compressionNames[(int)PreferredCompression];
             }
 
 
