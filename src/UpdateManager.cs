@@ -131,15 +131,15 @@ namespace Telvador
             XmlNodeList xmlNodeList = xmlNode.ChildNodes;
             if (xmlNodeList.Count != 0)
             {
-                foreach (XmlNode i in xmlNodeList)
+                foreach (XmlNode item in xmlNodeList)
                 {
-                    var os = i.SelectSingleNode("os");
+                    var os = item.SelectSingleNode("os");
                     if (os != null && os.InnerText == "windows")
                     {
-                        var url = i.SelectSingleNode("url");
-                        string Url = url != null ? url.InnerText : ("");
-                        DownloadUrl = ConfigUtil.Server + Url;
-                        var version = i.SelectSingleNode("version");
+                        var url = item.SelectSingleNode("url");
+                        string urlPath = url != null ? url.InnerText : ("");
+                        DownloadUrl = ConfigUtil.Server + urlPath;
+                        var version = item.SelectSingleNode("version");
                         UpdateVersion = version != null ? version.InnerText : ("");
                         return true;
                     }
