@@ -18,12 +18,12 @@ namespace Telvador
         public const string SPICE_PROCESS = "TelvadorSpiceClient";
 
         /// <summary>
-        /// White协议服务器IP地址（可以是域名&IP）
+        /// Spice协议服务器IP地址（可以是域名&IP）
         /// </summary>
         public string Host { get; set; }        //spice服务器IP、域名
 
         /// <summary>
-        /// White协议服务器端口号
+        /// Spice协议服务器端口号
         /// </summary>
         public int Port { get; set; }           //spice服务器端口
 
@@ -33,7 +33,7 @@ namespace Telvador
         public string Id { get; set; }           //websocket中的id
 
         /// <summary>
-        /// White协议安全服务器端口号
+        /// Spice协议安全服务器端口号
         /// </summary>
         public int SecurePort { get; set; }     //加密的端口
 
@@ -43,7 +43,7 @@ namespace Telvador
         public string Passwd { get; set; }      //spice访问的时候，需要的密码（未知用处）
 
         /// <summary>
-        /// White客户端连接是否全屏
+        /// Spice客户端连接是否全屏
         /// </summary>
         public bool FullScreen { get; set; }    //spice是否全屏显示
 
