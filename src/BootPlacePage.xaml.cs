@@ -64,7 +64,7 @@ namespace Telvador
         {
             HttpWorker.GetWorker().GetPlaces((IAsyncResult result) =>
             {
-                this.Dispatcher.Invoke((Action)(() =>
+                this.Dispatcher.Invoke(() =>
                 {
                     HttpResponseParam hrp = HttpWorker.GetResponseParam(result);
 
@@ -101,7 +101,7 @@ namespace Telvador
                     {
                         showWarningText(Properties.Resources.system_exception);
                     }
-                }));
+                });
             }, () =>
             {
                 showWarningText(Properties.Resources.connect_failed);
@@ -128,7 +128,7 @@ namespace Telvador
         {
             HttpWorker.GetWorker().GetTerminals(place, (IAsyncResult result) =>
             {
-                this.Dispatcher.Invoke((Action)(() =>
+                this.Dispatcher.Invoke(() =>
                 {
                     // 返回前已经选择了其他课室时，丢弃这个结果
                     if (place != (placeComboBox.SelectedItem as string))
@@ -146,7 +146,7 @@ namespace Telvador
                         LogWriter.WriteLog(Level.WARN, "获取课室终端列表失败 " + place);
                         showWarningText("获取课室" + place + "的终端列表失败");
                     }
-                }));
+                });
             }, () =>
             {
                 showWarningText(Properties.Resources.connect_failed);
@@ -231,7 +231,7 @@ namespace Telvador
 
             HttpWorker.GetWorker().ShutdownPlace(place, (IAsyncResult result) =>
             {
-                this.Dispatcher.Invoke((Action)(() =>
+                this.Dispatcher.Invoke(() =>
                 {
                     HttpResponseParam hrp = HttpWorker.GetResponseParam(result);
                     if (hrp.Status.Contains("success"))
@@ -244,7 +244,7 @@ namespace Telvador
                         LogWriter.WriteLog(Level.WARN, "课室关机失败 " + place);
                         showWarningText("课室" + place + "关机失败");
                     }
-                }));
+                });
             }, () =>
             {
                 showWarningText(Properties.Resources.connect_failed);
