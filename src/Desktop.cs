@@ -349,7 +349,7 @@ namespace Telvador {
             spiceConnection.OnReadStandardError += onSpiceOutput;
             spiceConnection.OnProcessExited += onSpiceExit;
             SpiceStatus result = spiceConnection.Connect();
-            // A non-zero result from Connect is treated as failure to start the viewer.
+            // A result other than SUCCESS from Connect is treated as failure to start the viewer.
             if (result != SpiceStatus.SUCCESS) {
                 Application.Current.Dispatcher.Invoke(() => {
                     if (_webSocketProxy != null) {

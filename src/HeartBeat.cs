@@ -27,7 +27,7 @@ namespace Telvador
             _receiveTimer.Elapsed += (sender, e) =>
             {
                 Reset();
-                WebsocketReceiver.GetReceiver().CloseWebsocket(1005);
+                WebsocketReceiver.GetReceiver().CloseWebsocket(WebsocketReceiver.CLOSE_CODE_NO_STATUS);
             };
 
         }

@@ -19,7 +19,7 @@ namespace Telvador
         private const int SEND_TIMEOUT = 10000;
         private const int BUFFER_SIZE = 4096;
         // 1005 是保留的关闭码，不能出现在关闭帧里
-        private const int CLOSE_CODE_NO_STATUS = 1005;
+        public const int CLOSE_CODE_NO_STATUS = 1005;
 
         private static WebsocketReceiver receiver;
 
