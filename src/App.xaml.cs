@@ -30,7 +30,7 @@ namespace Telvador
             // 第一次运行时创建桌面快捷方式
             if (ConfigUtil.FirstlyRun)
             {
-                Utils.CreateShoctcut();
+                Utils.CreateShortcut();
             }
 
             if (ConfigUtil.CheckUpdate && UpdateManager.CheckUpdate())

@@ -366,7 +366,7 @@ namespace Telvador
             KeyboardHookManager.GetManager().HookUnlockMode();
         }
 
-        public static void CreateShoctcut()
+        public static void CreateShortcut()
         {
             try
             {
