@@ -371,7 +371,7 @@ namespace Telvador
             // This catches a SPICE client process started outside this page, for example one left
             // over from an earlier session.
             Process[] spiceClientProcesses = Process.GetProcessesByName("TelvadorSpiceClient");
-            if (MstscRdp.RuningProcesses.Count > 0 || spiceClientProcesses.Length > 0)
+            if (MstscRdp.RunningProcesses.Count > 0 || spiceClientProcesses.Length > 0)
             {
                 showWarningText("存在其他桌面正在连接，请断开后再试");
                 return;

@@ -399,7 +399,7 @@ namespace Telvador
             // by MstscRdp or an external SPICE client process.
             Process[] processes = Process.GetProcessesByName("TelvadorSpiceClient");
 
-            if (MstscRdp.RuningProcesses.Count > 0 || processes.Length > 0)
+            if (MstscRdp.RunningProcesses.Count > 0 || processes.Length > 0)
             {
                 this.showWarningText("存在其他桌面正在连接，请断开后再试");
                 return;

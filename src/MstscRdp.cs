@@ -19,7 +19,7 @@ namespace Telvador
         /// <summary>
         /// 正在运行的 mstsc 进程
         /// </summary>
-        public static List<Process> RuningProcesses = new List<Process>();
+        public static List<Process> RunningProcesses = new List<Process>();
 
         private string _ip;
         private int _port;
@@ -42,9 +42,9 @@ namespace Telvador
 
         public static void KillRunningProcess()
         {
-            lock (RuningProcesses)
+            lock (RunningProcesses)
             {
-                foreach (Process process in RuningProcesses)
+                foreach (Process process in RunningProcesses)
                 {
                     try
                     {
@@ -55,7 +55,7 @@ namespace Telvador
                         LogWriter.WriteLog(Level.ERROR, "结束mstsc进程失败：" + e.Message);
                     }
                 }
-                RuningProcesses.Clear();
+                RunningProcesses.Clear();
             }
         }
 
@@ -80,9 +80,9 @@ namespace Telvador
                 process.EnableRaisingEvents = true;
                 process.Exited += (object sender, EventArgs e) =>
                 {
-                    lock (RuningProcesses)
+                    lock (RunningProcesses)
                     {
-                        RuningProcesses.Remove(process);
+                        RunningProcesses.Remove(process);
                     }
                     LogWriter.WriteLog(Level.INFO, "mstsc已退出：" + _ip + ":" + _port);
                     cleanUp();
@@ -97,9 +97,9 @@ namespace Telvador
                 disconnected();
                 return;
             }
-            lock (RuningProcesses)
+            lock (RunningProcesses)
             {
-                RuningProcesses.Add(process);
+                RunningProcesses.Add(process);
             }
             LogWriter.WriteLog(Level.INFO, "mstsc已启动，连接" + _ip + ":" + _port);
             connected();

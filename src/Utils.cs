@@ -30,7 +30,7 @@ namespace Telvador
             Process[] processes = Process.GetProcessesByName("TelvadorSpiceClient");
             // The confirmation dialog appears only when a remote session (RDP or the spice client)
             // is still running; with none, quitting is immediate.
-            if (MstscRdp.RuningProcesses.Count > 0 || processes.Length > 0)
+            if (MstscRdp.RunningProcesses.Count > 0 || processes.Length > 0)
             {
                 ExitBox box = new ExitBox();
                 bool? isOkExit = box.ShowDialog();

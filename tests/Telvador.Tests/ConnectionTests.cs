@@ -27,7 +27,7 @@ namespace Telvador.Tests
             // mstsc.exe does not exist here, so the start fails and nothing stays running.
             Assert.True(disconnected.Wait(Loopback.Wait));
             Assert.False(connected);
-            Assert.Empty(MstscRdp.RuningProcesses);
+            Assert.Empty(MstscRdp.RunningProcesses);
 
             string[] rdp = File.ReadAllLines(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "telvador.rdp"));
             Assert.Contains("full address:s:10.0.0.8:3390", rdp);
