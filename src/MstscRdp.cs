@@ -72,7 +72,7 @@ namespace Telvador
                 // mstsc 从凭据管理器读取密码
                 cmdkey("/generic:TERMSRV/" + _ip + " /user:" + SpiceConnection.QuoteArgument(_username) + " /pass:" + SpiceConnection.QuoteArgument(_password));
                 RegistryEditor.AuthenticationLevelOverride();
-                RegistryEditor.AddLocalDeveicesKey(_ip);
+                RegistryEditor.AddLocalDevicesKey(_ip);
 
                 process.StartInfo.FileName = "mstsc.exe";
                 process.StartInfo.Arguments = "\"" + rdpFile + "\"";

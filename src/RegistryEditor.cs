@@ -97,7 +97,7 @@ namespace Telvador
             }
         }
 
-        public static void AddLocalDeveicesKey(string ip)
+        public static void AddLocalDevicesKey(string ip)
         {
             string subkey = "Software\\Microsoft\\Terminal Server Client\\LocalDevices";
             try
