@@ -158,9 +158,9 @@ namespace Telvador
                         // list with new Desktop objects, so the spinner goes away with the old
                         // object.
                         desktop.Loading = true;
-                        HttpWorker.GetWorker().GetFreeDesktops(desktop.ImageSchemeId.ToString(), (AsyncCallback)((result) =>
+                        HttpWorker.GetWorker().GetFreeDesktops(desktop.ImageSchemeId.ToString(), (result) =>
                         {
-                            this.Dispatcher.Invoke((Action)(() =>
+                            this.Dispatcher.Invoke(() =>
                             {
                                 HttpResponseParam hrp = HttpWorker.GetResponseParam(result);
                                 // Status is matched by substring, so any status containing
@@ -194,8 +194,8 @@ namespace Telvador
                                 {
                                     getFreeDesktopFailureAction();
                                 }
-                            }));
-                        }), getFreeDesktopFailureAction);
+                            });
+                        }, getFreeDesktopFailureAction);
                     }
                     return;
                 }
@@ -203,9 +203,9 @@ namespace Telvador
 
 
                 desktop.Loading = true;
-                HttpWorker.GetWorker().GetFreeDesktops(desktop.ImageSchemeId.ToString(), (AsyncCallback)((result) =>
+                HttpWorker.GetWorker().GetFreeDesktops(desktop.ImageSchemeId.ToString(), (result) =>
                 {
-                    this.Dispatcher.Invoke((Action)(() =>
+                    this.Dispatcher.Invoke(() =>
                     {
                         HttpResponseParam hrp = HttpWorker.GetResponseParam(result);
                         if (hrp.Status.Contains("success"))
@@ -234,8 +234,8 @@ namespace Telvador
                         {
                             getFreeDesktopFailureAction();
                         }
-                    }));
-                }), getFreeDesktopFailureAction);
+                    });
+                }, getFreeDesktopFailureAction);
                 return;
             }
 
@@ -274,9 +274,9 @@ namespace Telvador
                     if (hasSelected == true)
                     {
                         desktop.Loading = true;
-                        HttpWorker.GetWorker().GetFreeDesktops(desktop.ImageSchemeId.ToString(), (AsyncCallback)((result) =>
+                        HttpWorker.GetWorker().GetFreeDesktops(desktop.ImageSchemeId.ToString(), (result) =>
                         {
-                            this.Dispatcher.Invoke((Action)(() =>
+                            this.Dispatcher.Invoke(() =>
                             {
                                 HttpResponseParam hrp = HttpWorker.GetResponseParam(result);
                                 if (hrp.Status.Contains("success"))
@@ -305,8 +305,8 @@ namespace Telvador
                                 {
                                     getFreeDesktopFailureAction();
                                 }
-                            }));
-                        }), getFreeDesktopFailureAction);
+                            });
+                        }, getFreeDesktopFailureAction);
                     }
                     return;
                 }
@@ -314,9 +314,9 @@ namespace Telvador
 
 
                 desktop.Loading = true;
-                HttpWorker.GetWorker().GetFreeDesktops(desktop.ImageSchemeId.ToString(), (AsyncCallback)((result) =>
+                HttpWorker.GetWorker().GetFreeDesktops(desktop.ImageSchemeId.ToString(), (result) =>
                 {
-                    this.Dispatcher.Invoke((Action)(() =>
+                    this.Dispatcher.Invoke(() =>
                     {
                         HttpResponseParam hrp = HttpWorker.GetResponseParam(result);
                         if (hrp.Status.Contains("success"))
@@ -345,8 +345,8 @@ namespace Telvador
                         {
                             getFreeDesktopFailureAction();
                         }
-                    }));
-                }), getFreeDesktopFailureAction);
+                    });
+                }, getFreeDesktopFailureAction);
                 return;
             }
             desktopConnect(desktop);
@@ -443,9 +443,9 @@ namespace Telvador
             string action = "hard_reboot";
             if (soft_reboot)
                 action = "soft_reboot";
-            HttpWorker.GetWorker().DesktopAction(desktop.Id, action, (AsyncCallback)((result) =>
+            HttpWorker.GetWorker().DesktopAction(desktop.Id, action, (result) =>
             {
-                this.Dispatcher.Invoke((Action)(() =>
+                this.Dispatcher.Invoke(() =>
                 {
                     if (HttpWorker.GetResponseParam(result).Status.Contains("success"))
                     {
@@ -462,8 +462,8 @@ namespace Telvador
                         LogWriter.WriteLog(Level.WARN, "重启失败" + desktop.Ip);
                         refreshButton.IsEnabled = true;
                     }
-                }));
-            }), failureAction);
+                });
+            }, failureAction);
         }
 
         /// <summary>
@@ -483,9 +483,9 @@ namespace Telvador
                 refreshButton.IsEnabled = true;
             };
             string action = "diagnose";
-            HttpWorker.GetWorker().DesktopAction(desktop.Id, action, (AsyncCallback)((result) =>
+            HttpWorker.GetWorker().DesktopAction(desktop.Id, action, (result) =>
             {
-                this.Dispatcher.Invoke((Action)(() =>
+                this.Dispatcher.Invoke(() =>
                 {
                     HttpResponseParam hrp = HttpWorker.GetResponseParam(result);
                     if (hrp.Status.Contains("success"))
@@ -546,8 +546,8 @@ namespace Telvador
 
                         }
                     }
-                }));
-            }), failureAction);
+                });
+            }, failureAction);
         }
 
         /// <summary>
@@ -680,10 +680,10 @@ namespace Telvador
         /// </summary>
         private void getDesktops()
         {
-            this.Dispatcher.Invoke((Action)(() =>
+            this.Dispatcher.Invoke(() =>
             {
                 refreshButton.IsEnabled = false;
-            }));
+            });
 
             // The list is emptied and the short interval is used, so a failed fetch is retried in
             // 15 s.
@@ -704,7 +704,7 @@ namespace Telvador
 
             HttpWorker.GetWorker().GetDesktops(delegate(IAsyncResult result)
             {
-                this.Dispatcher.Invoke((Action)(() =>
+                this.Dispatcher.Invoke(() =>
                 {
                     // This snapshot of the previous list lets autoConnect skip a desktop that was
                     // already shown. Auto-connect then fires only when a desktop first appears.
@@ -778,7 +778,7 @@ namespace Telvador
                         }
                         showWarningText(Properties.Resources.connect_failed);
                     }
-                }));
+                });
             }, failureAction);
         }
 
@@ -813,7 +813,7 @@ namespace Telvador
                 (new Thread(() =>
                 {
                     Thread.Sleep(5000);
-                    this.Dispatcher.Invoke((Action)(() =>
+                    this.Dispatcher.Invoke(() =>
                     {
                         foreach (var item in _desktopList)
                         {
@@ -822,7 +822,7 @@ namespace Telvador
                                 desktopConnect(item);
                             }
                         }
-                    }));
+                    });
                 })).Start();
             }
         }
@@ -847,7 +847,7 @@ namespace Telvador
             };
             HttpWorker.GetWorker().GetDesktops(delegate(IAsyncResult result)
             {
-                this.Dispatcher.Invoke((Action)(() =>
+                this.Dispatcher.Invoke(() =>
                 {
                     HttpResponseParam hrp = HttpWorker.GetResponseParam(result);
                     if (hrp.Status.Contains("success") && hrp.Data.ContainsKey("desktop_list"))
@@ -884,7 +884,7 @@ namespace Telvador
                     }
                     if (currentDesktop.Timer != null)
                         currentDesktop.Timer.Change(5000, Timeout.Infinite);
-                }));
+                });
             }, failureAction);
         }
 
@@ -1097,7 +1097,7 @@ namespace Telvador
             desktop.Loading = true;
             HttpWorker.GetWorker().DesktopAction(desktop.Id, "resume", delegate(IAsyncResult result)
             {
-                this.Dispatcher.Invoke((Action)(() =>
+                this.Dispatcher.Invoke(() =>
                 {
                     HttpResponseParam hrp = HttpWorker.GetResponseParam(result);
                     if (hrp.Status.Contains("success"))
@@ -1128,7 +1128,7 @@ namespace Telvador
                     {
                         failureAction.Invoke();
                     }
-                }));
+                });
             }, failureAction);
         }
 
