@@ -284,9 +284,10 @@ namespace Telvador
                 // IsChecked is a bool?. The cast assumes the box is two-state and never left null.
                 ConfigUtil.AutoTerminalLogin = (bool)autoTerminalLoginCheckBox.IsChecked;
 
-                // Tab 1 is chosen when automatic terminal login is on, 0 otherwise. In the
-                // enterprise branch of the Connect callbacks, 1 is turned back to 0.
-                ConfigUtil.LoginTab = ConfigUtil.AutoTerminalLogin ? 1 : 0;
+                // The terminal tab is chosen when automatic terminal login is on, the user tab
+                // otherwise. In the enterprise branch of the Connect callbacks, the terminal tab is
+                // turned back to the user tab.
+                ConfigUtil.LoginTab = ConfigUtil.AutoTerminalLogin ? LoginPage.TAB_TERMINAL : LoginPage.TAB_USER;
             }
 
             // 检查更新
@@ -379,9 +380,9 @@ namespace Telvador
                                 // Enterprise terminals skip registration, so the form stays
                                 // hidden.
                                 terminal_register.Visibility = Visibility.Collapsed;      // 企业座席不需要注册
-                                if (ConfigUtil.LoginTab == 1)// 如果自动终端登录，将自动登录设置为快速登录
+                                if (ConfigUtil.LoginTab == LoginPage.TAB_TERMINAL)// 如果自动终端登录，将自动登录设置为快速登录
                                 {
-                                    ConfigUtil.LoginTab = 0;
+                                    ConfigUtil.LoginTab = LoginPage.TAB_USER;
                                 }
                             }
 
@@ -562,9 +563,9 @@ namespace Telvador
                             {
                                 ConfigUtil.Classification = "ent";
                                 terminal_register.Visibility = Visibility.Collapsed;      // 企业座席不需要注册
-                                if (ConfigUtil.LoginTab == 1)// 如果自动终端登录，将自动登录设置为快速登录
+                                if (ConfigUtil.LoginTab == LoginPage.TAB_TERMINAL)// 如果自动终端登录，将自动登录设置为快速登录
                                 {
-                                    ConfigUtil.LoginTab = 0;
+                                    ConfigUtil.LoginTab = LoginPage.TAB_USER;
                                 }
                             }
                         }

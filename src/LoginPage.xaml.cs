@@ -19,8 +19,8 @@ namespace Telvador
         private const string TAG = "login page";
 
         // 登录方式页签序号，与ConfigUtil.LoginTab一致
-        private const int TAB_USER = 0;
-        private const int TAB_TERMINAL = 1;
+        internal const int TAB_USER = 0;
+        internal const int TAB_TERMINAL = 1;
 
         // 自动终端登录只在程序启动后第一次显示登录界面时执行，注销回到登录界面后不再执行
         private bool _isFirstLoad;
