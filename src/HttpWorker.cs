@@ -678,12 +678,12 @@ namespace Telvador
             try
             {
                 param.StatusCode = response.StatusCode;
-                Stream new_stream = response.GetResponseStream();
-                StreamReader new_reader = new StreamReader(new_stream);
-                string new_result = new_reader.ReadToEnd();
-                LogWriter.WriteLog(Level.INFO, response.ResponseUri.ToString() + " StatusCode:" + param.StatusCode + " Response:" + new_result);
+                Stream stream = response.GetResponseStream();
+                StreamReader reader = new StreamReader(stream);
+                string responseText = reader.ReadToEnd();
+                LogWriter.WriteLog(Level.INFO, response.ResponseUri.ToString() + " StatusCode:" + param.StatusCode + " Response:" + responseText);
                 JavaScriptSerializer js = new JavaScriptSerializer();
-                Dictionary<string, object> dict = js.Deserialize<Dictionary<string, object>>(new_result);
+                Dictionary<string, object> dict = js.Deserialize<Dictionary<string, object>>(responseText);
                 param.Status = (string)dict["status"];
 
                 if (dict["data"] is Dictionary<string, object>)
@@ -700,8 +700,8 @@ namespace Telvador
                     param.Message = (string)dict["message"];
                 }
 
-                new_stream.Close();
-                new_reader.Close();
+                stream.Close();
+                reader.Close();
             }
             catch (Exception e)
             {
