@@ -898,18 +898,19 @@ namespace Telvador
             refreshButton.IsEnabled = false;
             desktop.Loading = true;
 
-            Action failureAction = () =>
+            Action restorePage = () =>
             {
                 desktop.Loading = false;
+                refreshButton.IsEnabled = true;
                 if (this.NewImageName != null)
                 {
                     this._imageListTimer.Start();
                 }
-
+            };
+            Action failureAction = () =>
+            {
+                restorePage();
                 showWarningText(Properties.Resources.connect_failed);
-
-                refreshButton.IsEnabled = true;
-                return;
             };
             var action = "diagnose";
             HttpWorker.GetWorker().DesktopAction(desktop.Id, action, result => this.Dispatcher.Invoke(new Action(() =>
@@ -927,12 +928,7 @@ namespace Telvador
                     LogWriter.WriteLog(Level.INFO, "诊断结果：" + ret["diagnose_result"] + "，诊断建议：" + ret["diagnose_suggestion"]);
 
                     this.getImageInstances();
-                    desktop.Loading = false;
-                    refreshButton.IsEnabled = true;
-                    if (this.NewImageName != null)
-                    {
-                        this._imageListTimer.Start();
-                    }
+                    restorePage();
                     diagnoseTipsBox.messageLabel1.Text = ret["diagnose_result"];
                     diagnoseTipsBox.messageLabel3.Text = ret["diagnose_suggestion"];
 
@@ -944,15 +940,7 @@ namespace Telvador
                 }
                 else if ((string)param.Data["action"] == "diagnose")
                 {
-                    desktop.Loading = false;
-                    if (this.NewImageName != null)
-                    {
-                        this._imageListTimer.Start();
-                    }
-
-                    showWarningText(Properties.Resources.connect_failed);
-
-                    refreshButton.IsEnabled = true;
+                    failureAction();
                     return;
                 }
                 else
@@ -965,12 +953,7 @@ namespace Telvador
                     LogWriter.WriteLog(Level.INFO, "诊断结果：" + ret["diagnose_result"] + "，诊断建议：" + ret["diagnose_suggestion"]);
 
                     this.getImageInstances();
-                    desktop.Loading = false;
-                    refreshButton.IsEnabled = true;
-                    if (this.NewImageName != null)
-                    {
-                        this._imageListTimer.Start();
-                    }
+                    restorePage();
                     diagnoseTipsBox.messageLabel1.Text = ret["diagnose_result"];
                     diagnoseTipsBox.messageLabel3.Text = ret["diagnose_suggestion"];
 
